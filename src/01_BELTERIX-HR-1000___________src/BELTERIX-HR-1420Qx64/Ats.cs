@@ -541,6 +541,7 @@ namespace AtsPlugin
 			pMasteringVoice = null;
 			pXAudio2.Dispose();
 			pXAudio2 = null;
+			STD.Dispose();
 		}
 
 		public static int GetPluginVersion()

@@ -1,0 +1,42 @@
+using System;
+using System.Reflection;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AtsPlugin.Tests
+{
+    // Calls the plug-in as BVE does, with a panel and a sound array that stay from frame to frame.
+    class Bve : IDisposable
+    {
+        private static int s_time;
+        public int[] Panel = new int[256];
+        public int[] Sound = new int[256];
+
+        public Bve()
+        {
+            Ats.Load();
+            Ats.SetVehicleSpec(new Ats.ATS_VEHICLESPEC { BrakeNotches = 8, PowerNotches = 4, AtsNotch = 1, B67Notch = 6, Cars = 4 });
+            Ats.Initialize(Ats.ATS_INIT_SVC);
+        }
+
+        public unsafe Ats.ATS_HANDLES Frame(float speed, float current, float bc = 0f, float mr = 800f)
+        {
+            s_time += 100;
+            fixed (int* p_panel = Panel, p_sound = Sound)
+            {
+                return Ats.Elapse(new Ats.ATS_VEHICLESTATE { Time = s_time, Speed = speed, Current = current, BcPressure = bc, MrPressure = mr }, p_panel, p_sound);
+            }
+        }
+
+        public static object Field(Type type, object obj, string name)
+        {
+            return type.GetField(name, BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance).GetValue(obj);
+        }
+
+        public void Dispose()
+        {
+            Ats.Dispose();
+        }
+    }
+}
