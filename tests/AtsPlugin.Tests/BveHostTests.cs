@@ -1,6 +1,4 @@
-using System;
 using System.Diagnostics;
-using System.IO;
 using Xunit;
 
 namespace AtsPlugin.Tests
@@ -11,7 +9,7 @@ namespace AtsPlugin.Tests
         public void TheHostDrivesThePluginFromTypedCommands()
         {
             ProcessStartInfo info = new ProcessStartInfo("mono", "BveHost.exe");
-            info.WorkingDirectory = Path.GetDirectoryName(new Uri(typeof(Ats).Assembly.CodeBase).LocalPath);
+            info.WorkingDirectory = Bve.Dir;
             info.UseShellExecute = false;
             info.RedirectStandardInput = true;
             info.RedirectStandardOutput = true;

@@ -343,7 +343,7 @@ namespace AtsPlugin
             bool _allowReverser = true
         )
         {
-            Ats.ATS_HANDLES res = new Ats.ATS_HANDLES();
+            Ats.ATS_HANDLES res = new Ats.ATS_HANDLES { Power = _power, Brake = _brake, Reverser = _reverser };
 
             if (m_detailmodules.Count > 0)
             {
