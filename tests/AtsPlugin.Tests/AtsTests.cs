@@ -35,5 +35,23 @@ namespace AtsPlugin.Tests
                 Assert.Equal(0.06279126f * (20f + 100f * 0.0082f), Voice(38).FrequencyRatio, 4);
             }
         }
+
+        [Fact]
+        public void TheSpeedRelaySoundsOnceEachWayThrough5KmH()
+        {
+            using (Bve bve = new Bve())
+            {
+                bve.Frame(0f, 0f);
+                int[] plays = new int[256];
+                foreach (float speed in new float[] { 3f, 6f, 9f, 6f, 3f, 0f })
+                {
+                    bve.Frame(speed, 0f);
+                    plays[97] += bve.Sound[97] == Ats.ATS_SOUND_PLAY ? 1 : 0;
+                    plays[98] += bve.Sound[98] == Ats.ATS_SOUND_PLAY ? 1 : 0;
+                }
+                Assert.Equal(1, plays[98]);
+                Assert.Equal(1, plays[97]);
+            }
+        }
     }
 }

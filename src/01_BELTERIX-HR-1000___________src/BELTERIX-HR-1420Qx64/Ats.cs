@@ -1601,6 +1601,8 @@ namespace AtsPlugin
 			}
 			g_SrdrOn.Run(p_sound);
 			g_SrdrOff.Run(p_sound);
+			g_speedabs_pre = g_speedabs;
+			g_speedabs = Math.Abs(vs.Speed);
 			if ((double)g_speedabs_pre < 5.0 && (double)g_speedabs >= 5.0)
 			{
 				g_DSrelayOff.Start();
