@@ -1,3 +1,7 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
 using SlimDX.XAudio2;
 using Xunit;
 
@@ -9,6 +13,20 @@ namespace AtsPlugin.Tests
         {
             CSourceVoice[] voices = (CSourceVoice[])Bve.Field(typeof(Ats), null, "motornoise");
             return (SourceVoice)Bve.Field(typeof(CSourceVoice), voices[i], "m_voice");
+        }
+
+        private static void Press(int key)
+        {
+            Ats.KeyDown(key);
+            Ats.KeyUp(key);
+        }
+
+        private static void Xdotool(string args)
+        {
+            using (Process xdotool = Process.Start("xdotool", args))
+            {
+                xdotool.WaitForExit();
+            }
         }
 
         [Fact]
@@ -51,6 +69,250 @@ namespace AtsPlugin.Tests
                 }
                 Assert.Equal(1, plays[98]);
                 Assert.Equal(1, plays[97]);
+            }
+        }
+
+        [Fact]
+        public void HeadlightAndBeamKeysSwitchThePanelAndSound()
+        {
+            using (Bve bve = new Bve())
+            {
+                Press(Ats.ATS_KEY_C1);
+                bve.Frame(0f, 0f);
+                Assert.Equal(new[] { 1, 0, Ats.ATS_SOUND_PLAY }, new[] { bve.Panel[135], bve.Panel[136], bve.Sound[107] });
+                Ats.KeyDown(Ats.ATS_KEY_C2);
+                Ats.KeyDown(Ats.ATS_KEY_C2);
+                Ats.KeyUp(Ats.ATS_KEY_C2);
+                bve.Frame(0f, 0f);
+                Assert.Equal(new[] { 0, 1, Ats.ATS_SOUND_PLAY }, new[] { bve.Panel[135], bve.Panel[136], bve.Sound[110] });
+                Press(Ats.ATS_KEY_C2);
+                Press(Ats.ATS_KEY_C1);
+                bve.Frame(0f, 0f);
+                Assert.Equal(new[] { 0, 0, Ats.ATS_SOUND_PLAY, Ats.ATS_SOUND_PLAY }, new[] { bve.Panel[135], bve.Panel[136], bve.Sound[109], bve.Sound[108] });
+            }
+        }
+
+        [Fact]
+        public void RegenerationCutDropsTheReverserWhileBraking()
+        {
+            using (Bve bve = new Bve())
+            {
+                Ats.DoorClose();
+                Ats.SetReverser(1);
+                Ats.SetBrake(3);
+                Assert.Equal(1, bve.Frame(30f, -100f).Reverser);
+                Press(Ats.ATS_KEY_E);
+                Assert.Equal(0, bve.Frame(30f, -100f).Reverser);
+                Ats.SetBrake(0);
+                Assert.Equal(1, bve.Frame(30f, 0f).Reverser);
+            }
+        }
+
+        [Fact]
+        public void DirectBrakeAppliesBelowNotch6AndAddsItsPressureWhileRegenerating()
+        {
+            using (Bve bve = new Bve())
+            {
+                Ats.SetBrake(2);
+                Press(Ats.ATS_KEY_F);
+                Assert.Equal(10, bve.Frame(0f, 0f).Brake);
+                Assert.Equal(new[] { Ats.ATS_SOUND_PLAY, Ats.ATS_SOUND_PLAY }, new[] { bve.Sound[227], bve.Sound[223] });
+                Ats.SetBrake(7);
+                Assert.Equal(7, bve.Frame(0f, 0f).Brake);
+                Assert.Equal(17, bve.Frame(30f, -100f).Brake);
+                Assert.True(bve.Panel[130] > 0);
+                Press(Ats.ATS_KEY_F);
+                Assert.Equal(7, bve.Frame(30f, 0f).Brake);
+                Assert.Equal(new[] { Ats.ATS_SOUND_PLAY, Ats.ATS_SOUND_PLAY }, new[] { bve.Sound[228], bve.Sound[224] });
+                for (int i = 0; i < 10; i++)
+                {
+                    bve.Frame(30f, 0f);
+                }
+                Assert.Equal(0, bve.Panel[130]);
+            }
+        }
+
+        [Fact]
+        public void PanelLightKeyTogglesPanel252()
+        {
+            using (Bve bve = new Bve())
+            {
+                Press(Ats.ATS_KEY_I);
+                bve.Frame(0f, 0f);
+                Assert.Equal(1, bve.Panel[252]);
+                Press(Ats.ATS_KEY_I);
+                bve.Frame(0f, 0f);
+                Assert.Equal(0, bve.Panel[252]);
+            }
+        }
+
+        [Fact]
+        public void NeedlesFollowThePressureTableAndCalibrationModeOverridesThem()
+        {
+            using (Bve bve = new Bve())
+            {
+                bve.Frame(0f, 0f, 250f, 750f);
+                Assert.Equal(new[] { 200, 700, 10, 10, 10, 10 }, new[] { bve.Panel[130], bve.Panel[133], bve.Panel[220], bve.Panel[221], bve.Panel[222], bve.Panel[223] });
+            }
+            string modify = Path.Combine(Bve.Dir, "PanelModify.txt");
+            File.WriteAllText(modify, "");
+            try
+            {
+                using (Bve bve = new Bve())
+                {
+                    Press(Ats.ATS_KEY_S);
+                    Press(Ats.ATS_KEY_C1);
+                    Press(Ats.ATS_KEY_C1);
+                    bve.Frame(0f, 0f, 250f, 750f);
+                    Assert.Equal(new[] { 20, 700, 0, 0, 2, 0 }, new[] { bve.Panel[130], bve.Panel[133], bve.Panel[220], bve.Panel[221], bve.Panel[222], bve.Panel[223] });
+                    Press(Ats.ATS_KEY_S);
+                    Press(Ats.ATS_KEY_C1);
+                    Press(Ats.ATS_KEY_C1);
+                    Press(Ats.ATS_KEY_C2);
+                    bve.Frame(0f, 0f, 250f, 750f);
+                    Assert.Equal(new[] { 200, 10, 0, 0, 1, 0 }, new[] { bve.Panel[130], bve.Panel[133], bve.Panel[220], bve.Panel[221], bve.Panel[222], bve.Panel[223] });
+                    Press(Ats.ATS_KEY_S);
+                    bve.Frame(0f, 0f, 250f, 750f);
+                    Assert.Equal(new[] { 200, 700, 10, 10 }, new[] { bve.Panel[130], bve.Panel[133], bve.Panel[220], bve.Panel[223] });
+                }
+            }
+            finally
+            {
+                File.Delete(modify);
+            }
+        }
+
+        [Fact]
+        public void DoorsDropTheReverserAndChimeUntilClosedOrTheConductorSwitchCloses()
+        {
+            using (Bve bve = new Bve())
+            {
+                Ats.DoorClose();
+                Ats.SetReverser(1);
+                Ats.DoorOpen();
+                Assert.Equal(0, bve.Frame(0f, 0f).Reverser);
+                Assert.Equal(Ats.ATS_SOUND_PLAY, bve.Sound[96]);
+                for (int i = 0; i < 29; i++)
+                {
+                    bve.Frame(0f, 0f);
+                }
+                Assert.Equal(Ats.ATS_SOUND_STOP, bve.Sound[31]);
+                bve.Frame(0f, 0f);
+                Assert.Equal(new[] { -1, -1, -1 }, new[] { bve.Sound[31], bve.Sound[32], bve.Sound[33] });
+                Ats.DoorClose();
+                Assert.Equal(1, bve.Frame(0f, 0f).Reverser);
+                Assert.Equal(new[] { Ats.ATS_SOUND_PLAY, Ats.ATS_SOUND_STOP, Ats.ATS_SOUND_STOP }, new[] { bve.Sound[95], bve.Sound[31], bve.Sound[33] });
+                Ats.DoorOpen();
+                for (int i = 0; i < 31; i++)
+                {
+                    bve.Frame(0f, 0f);
+                }
+                Assert.Equal(Ats.ATS_SOUND_PLAYLOOPING, bve.Sound[31]);
+                Console.WriteLine("車掌スイッチ: 閉");
+                Thread.Sleep(200);
+                bve.Frame(0f, 0f);
+                Assert.Equal(new[] { Ats.ATS_SOUND_STOP, Ats.ATS_SOUND_STOP, Ats.ATS_SOUND_STOP }, new[] { bve.Sound[31], bve.Sound[32], bve.Sound[33] });
+                Ats.DoorClose();
+            }
+        }
+
+        [Fact]
+        public void BrakeStepShowsTheNotchAfterAMomentAndPanel68BlinksWithPanel3()
+        {
+            using (Bve bve = new Bve())
+            {
+                bool fullService = false;
+                bool notch = false;
+                for (int i = 0; i < 40; i++)
+                {
+                    Ats.SetBrake(3);
+                    bve.Frame(0f, 0f);
+                    fullService |= bve.Panel[30] == 8;
+                    notch |= bve.Panel[30] == 3;
+                    bve.Frame(0f, 0f);
+                    Assert.Equal(3, bve.Panel[30]);
+                }
+                Assert.True(fullService && notch);
+                bve.Frame(0f, 0f);
+                Assert.Equal(0, bve.Panel[68]);
+                bve.Panel[3] = 1;
+                string blink = "";
+                for (int i = 0; i < 12; i++)
+                {
+                    bve.Frame(0f, 0f);
+                    blink += bve.Panel[68];
+                }
+                Assert.Equal("111111222221", blink);
+            }
+        }
+
+        [Fact]
+        public void PowerHandleKeepsTheHigherNotchUntilReleased()
+        {
+            using (Bve bve = new Bve())
+            {
+                Ats.SetPower(3);
+                Ats.SetPower(1);
+                Assert.Equal(3, bve.Frame(0f, 0f).Power);
+                Ats.SetPower(0);
+                Assert.Equal(0, bve.Frame(0f, 0f).Power);
+            }
+        }
+
+        [Fact]
+        public void ShockWhenTheCurrentPassesNoLoadAndBreakerWhenPowerIsTakenWithDoorsClosed()
+        {
+            using (Bve bve = new Bve())
+            {
+                bve.Frame(20f, 0f);
+                Ats.DoorOpen();
+                Ats.SetReverser(1);
+                Ats.SetPower(4);
+                bve.Frame(20f, 50f);
+                Assert.NotEqual(Ats.ATS_SOUND_PLAY, bve.Sound[211]);
+                Assert.NotEqual(Ats.ATS_SOUND_PLAY, bve.Sound[200]);
+                Ats.DoorClose();
+                bve.Frame(20f, 150f);
+                Assert.Equal(new[] { Ats.ATS_SOUND_PLAY, Ats.ATS_SOUND_PLAY }, new[] { bve.Sound[211], bve.Sound[200] });
+            }
+        }
+
+        [Fact]
+        public void HoldingPStopsTheAudioEngineUntilReleased()
+        {
+            using (Bve bve = new Bve())
+            {
+                XAudio2 engine = (XAudio2)Bve.Field(typeof(Ats), null, "pXAudio2");
+                Xdotool("keydown p");
+                try
+                {
+                    bve.Frame(0f, 0f);
+                    Assert.False(engine.IsStarted);
+                }
+                finally
+                {
+                    Xdotool("keyup p");
+                }
+                bve.Frame(0f, 0f);
+                Assert.True(engine.IsStarted);
+            }
+        }
+
+        [Fact]
+        public void DisposeFreesTheVoicesAndTheEngineAndLoadWorksAgain()
+        {
+            Bve bve = new Bve();
+            bve.Frame(20f, 200f);
+            SourceVoice voice = Voice(37);
+            XAudio2 engine = (XAudio2)Bve.Field(typeof(Ats), null, "pXAudio2");
+            bve.Dispose();
+            Assert.True(voice.IsDisposed);
+            Assert.False(engine.IsStarted);
+            Assert.Null(Bve.Field(typeof(Ats), null, "pXAudio2"));
+            using (Bve again = new Bve())
+            {
+                again.Frame(20f, 200f);
+                Assert.True(Voice(37).IsPlaying);
             }
         }
     }
