@@ -315,5 +315,27 @@ namespace AtsPlugin.Tests
                 Assert.True(Voice(37).IsPlaying);
             }
         }
+
+        [Fact]
+        public void AMotorNoiseFileThatCannotBeLoadedIsLoggedAndLeftSilent()
+        {
+            string wav = Path.Combine(Bve.Dir, "MotorNoise", "99.wav");
+            File.Move(wav, wav + ".off");
+            try
+            {
+                using (Bve bve = new Bve())
+                {
+                    bve.Frame(1f, -100f);
+                    Assert.Equal(200, bve.Panel[34]);
+                    Assert.Null(Voice(58));
+                    Assert.True(Voice(57).IsPlaying);
+                    Assert.Contains("99.wav", File.ReadAllText(Path.Combine(Bve.Dir, "XAudio2初期化ログ.txt")));
+                }
+            }
+            finally
+            {
+                File.Move(wav + ".off", wav);
+            }
+        }
     }
 }
