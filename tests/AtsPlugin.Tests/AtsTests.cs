@@ -15,6 +15,11 @@ namespace AtsPlugin.Tests
             return (SourceVoice)Bve.Field(typeof(CSourceVoice), voices[i], "m_voice");
         }
 
+        private static int[] Needles(Bve bve)
+        {
+            return new[] { bve.Panel[130], bve.Panel[133], bve.Panel[220], bve.Panel[221], bve.Panel[222], bve.Panel[223] };
+        }
+
         private static void Press(int key)
         {
             Ats.KeyDown(key);
@@ -152,7 +157,7 @@ namespace AtsPlugin.Tests
             using (Bve bve = new Bve())
             {
                 bve.Frame(0f, 0f, 250f, 750f);
-                Assert.Equal(new[] { 200, 700, 10, 10, 10, 10 }, new[] { bve.Panel[130], bve.Panel[133], bve.Panel[220], bve.Panel[221], bve.Panel[222], bve.Panel[223] });
+                Assert.Equal(new[] { 200, 700, 10, 10, 10, 10 }, Needles(bve));
             }
             string modify = Path.Combine(Bve.Dir, "PanelModify.txt");
             File.WriteAllText(modify, "");
@@ -164,16 +169,16 @@ namespace AtsPlugin.Tests
                     Press(Ats.ATS_KEY_C1);
                     Press(Ats.ATS_KEY_C1);
                     bve.Frame(0f, 0f, 250f, 750f);
-                    Assert.Equal(new[] { 20, 700, 0, 0, 2, 0 }, new[] { bve.Panel[130], bve.Panel[133], bve.Panel[220], bve.Panel[221], bve.Panel[222], bve.Panel[223] });
+                    Assert.Equal(new[] { 20, 700, 0, 0, 2, 0 }, Needles(bve));
                     Press(Ats.ATS_KEY_S);
                     Press(Ats.ATS_KEY_C1);
                     Press(Ats.ATS_KEY_C1);
                     Press(Ats.ATS_KEY_C2);
                     bve.Frame(0f, 0f, 250f, 750f);
-                    Assert.Equal(new[] { 200, 10, 0, 0, 1, 0 }, new[] { bve.Panel[130], bve.Panel[133], bve.Panel[220], bve.Panel[221], bve.Panel[222], bve.Panel[223] });
+                    Assert.Equal(new[] { 200, 10, 0, 0, 1, 0 }, Needles(bve));
                     Press(Ats.ATS_KEY_S);
                     bve.Frame(0f, 0f, 250f, 750f);
-                    Assert.Equal(new[] { 200, 700, 10, 10 }, new[] { bve.Panel[130], bve.Panel[133], bve.Panel[220], bve.Panel[223] });
+                    Assert.Equal(new[] { 200, 700, 10, 10, 10, 10 }, Needles(bve));
                 }
             }
             finally
