@@ -90,6 +90,10 @@ namespace BveHost
                 Elapse(new Ats.ATS_VEHICLESTATE { Time = Int(t[1]), Speed = Float(t[2]), Current = Float(t[3]), BcPressure = Float(t[4]), MrPressure = Float(t[5]) });
                 break;
             case "console":
+                if (t.Length < 2)
+                {
+                    throw new FormatException();
+                }
                 Console.WriteLine(line.Substring("console ".Length));
                 Thread.Sleep(50);
                 break;

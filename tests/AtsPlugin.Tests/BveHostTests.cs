@@ -15,7 +15,7 @@ namespace AtsPlugin.Tests
             info.RedirectStandardOutput = true;
             using (Process host = Process.Start(info))
             {
-                host.StandardInput.Write("spec 8 4 1 6 4\ninit 0\ndoorclose\nreverser 1\npower 4\nelapse 100 20 200 0 800\nelapse 200 20 200 0 800\npower x\n");
+                host.StandardInput.Write("spec 8 4 1 6 4\ninit 0\ndoorclose\nreverser 1\npower 4\nelapse 100 20 200 0 800\nelapse 200 20 200 0 800\npower x\nconsole \n");
                 host.StandardInput.Close();
                 string output = host.StandardOutput.ReadToEnd();
                 host.WaitForExit();
@@ -23,6 +23,7 @@ namespace AtsPlugin.Tests
                 Assert.Contains("panel[26]=565", output);
                 Assert.Contains("panel[34]=99", output);
                 Assert.Contains("cannot read: power x", output);
+                Assert.Contains("cannot read: console ", output);
             }
         }
     }
