@@ -133,8 +133,8 @@ namespace  AtsPlugin
                     while (!sr.EndOfStream)
                     {
                         string line = sr.ReadLine();
-                        LoadBveText.cleanUpBveStr(line);
-                        LoadBveText.eraseSpace(line);
+                        LoadBveText.cleanUpBveStr(ref line);
+                        LoadBveText.eraseSpace(ref line);
                         if (!String.IsNullOrEmpty(line))
                         {
                             if (line.Equals("[Power]", StringComparison.OrdinalIgnoreCase))
@@ -199,6 +199,8 @@ namespace  AtsPlugin
                     while (!sr.EndOfStream)
                     {
                         string line = sr.ReadLine();
+                        LoadBveText.cleanUpBveStr(ref line);
+                        LoadBveText.eraseSpace(ref line);
 
                         if (!String.IsNullOrEmpty(line))
                         {
@@ -233,8 +235,8 @@ namespace  AtsPlugin
                     while (!sr.EndOfStream)
                     {
                         string line = sr.ReadLine();
-                        LoadBveText.cleanUpBveStr(line);
-                        LoadBveText.eraseSpace(line);
+                        LoadBveText.cleanUpBveStr(ref line);
+                        LoadBveText.eraseSpace(ref line);
 
                         if (!String.IsNullOrEmpty(line))
                         {
@@ -265,6 +267,8 @@ namespace  AtsPlugin
                     while (!sr.EndOfStream)
                     {
                         string line = sr.ReadLine();
+                        LoadBveText.cleanUpBveStr(ref line);
+                        LoadBveText.eraseSpace(ref line);
 
                         if (!String.IsNullOrEmpty(line))
                         {
@@ -299,8 +303,8 @@ namespace  AtsPlugin
                     while (!sr.EndOfStream)
                     {
                         string line = sr.ReadLine();
-                        LoadBveText.cleanUpBveStr(line);
-                        LoadBveText.eraseSpace(line);
+                        LoadBveText.cleanUpBveStr(ref line);
+                        LoadBveText.eraseSpace(ref line);
 
                         if (!String.IsNullOrEmpty(line))
                         {

@@ -6,7 +6,7 @@ namespace AtsPlugin
     class LoadBveText
     {
         // BVE用テキストの行の途中に「;」もしくは「#」があったら、そこから文字を削除する
-        public static void cleanUpBveStr(string StrIn)
+        public static void cleanUpBveStr(ref string StrIn)
         {
             if (!String.IsNullOrEmpty(StrIn))
             {
@@ -14,28 +14,28 @@ namespace AtsPlugin
                 int index = StrIn.IndexOfAny(chars);
                 if (index != -1)
                 {
-                    StrIn.Remove(index);
+                    StrIn = StrIn.Remove(index);
                 }
             }
         }
 
         // 文字列から空白（スペースもしくはタブ）を削除する
-        public static void eraseSpace(String _src)
+        public static void eraseSpace(ref String _src)
         {
             if (!String.IsNullOrEmpty(_src))
             {
                 while (Char.IsWhiteSpace(_src, 0))
                 {
-                    _src.Remove(0, 1);
-                    if (!String.IsNullOrEmpty(_src)) break;
+                    _src = _src.Remove(0, 1);
+                    if (String.IsNullOrEmpty(_src)) break;
                 }
             }
             if (!String.IsNullOrEmpty(_src))
             {
                 while (Char.IsWhiteSpace(_src[_src.Length - 1]))
                 {
-                    _src.Remove(_src.Length - 1);
-                    if (!String.IsNullOrEmpty(_src)) break;
+                    _src = _src.Remove(_src.Length - 1);
+                    if (String.IsNullOrEmpty(_src)) break;
                 }
             }
         }

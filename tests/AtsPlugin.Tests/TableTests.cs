@@ -51,6 +51,29 @@ namespace AtsPlugin.Tests
             Assert.Equal(100f, inverter.getPowerNoLoadCurrent(-20f, 9));
             Assert.Equal(45f, inverter.getBrakeNoLoadCurrent(20f));
             Assert.Equal(400f, inverter.getBrakeCurrentMax(20f));
+
+            string dir = Path.Combine(Path.GetTempPath(), "NotchWithComments");
+            Directory.CreateDirectory(dir);
+            try
+            {
+                foreach (string csv in Directory.GetFiles(Path.Combine(Bve.Dir, "Notch"), "*.csv"))
+                {
+                    File.Copy(csv, Path.Combine(dir, Path.GetFileName(csv)), true);
+                }
+                File.WriteAllText(Path.Combine(dir, "Notch.txt"), "; inverter\n [Power] ; power\n\tParams = PowerParams.txt # file\nNoLoadCurrent = PowerNoLoadCurrent.csv\n[Brake]\nParams = BrakeParams.txt\nMaxCurrent = BrakeMaxCurrent.csv\nNoLoadCurrent = BrakeNoLoadCurrent.csv ;\n");
+                File.WriteAllText(Path.Combine(dir, "PowerParams.txt"), " RequiredNotch_Up, 0, 1, 2, 3 ; 3 notches, slow\n\tJerkRegulation_Down, 30 # \n");
+                File.WriteAllText(Path.Combine(dir, "BrakeParams.txt"), " RequiredNotch_Up, 1, 2, 3, 4, 5, 6, 7, 8\n JerkRegulation_Down, 20 ;\n");
+                inverter = new CInvCurrent();
+                inverter.SetParam(Path.Combine(dir, "Notch.txt"));
+                Assert.Equal(3, inverter.getPowerNotchCount());
+                Assert.Equal(new[] { 30f, 20f }, new[] { inverter.getPowerJerkRegulation_Down(), inverter.getBrakeJerkRegulation_Down() });
+                Assert.Equal(75f, inverter.getPowerNoLoadCurrent(20f, 2));
+                Assert.Equal(400f, inverter.getBrakeCurrentMax(20f));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
         }
     }
 }
