@@ -1,7 +1,8 @@
 // Stand-in for SlimDX (SlimDX.XAudio2 and SlimDX.Multimedia), the DirectX audio API for Windows that no
 // registry serves. It holds only the members that the plug-in calls. Nothing reaches a sound device: voices
 // record their volume, frequency ratio and whether they play, the engine whether it is started. The wav's
-// header is read for real.
+// header is read for real. A test may set XAudio2.NoAudioDevice to make the engine fail to start, as on a
+// machine with no sound device.
 using System;
 using System.IO;
 using System.Text;
@@ -82,8 +83,14 @@ namespace SlimDX.XAudio2
 
         public bool IsStarted { get; private set; }
 
+        public static bool NoAudioDevice { get; set; }
+
         public XAudio2(XAudio2Flags flags, ProcessorSpecifier processor)
         {
+            if (NoAudioDevice)
+            {
+                throw new XAudio2Exception("no audio device");
+            }
             IsStarted = true;
         }
 

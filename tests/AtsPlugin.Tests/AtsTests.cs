@@ -319,6 +319,19 @@ namespace AtsPlugin.Tests
                 again.Frame(20f, 200f);
                 Assert.True(Voice(37).IsPlaying);
             }
+
+            Array.Clear((CSourceVoice[])Bve.Field(typeof(Ats), null, "motornoise"), 0, 59);
+            XAudio2.NoAudioDevice = true;
+            try
+            {
+                Ats.Load();
+            }
+            finally
+            {
+                XAudio2.NoAudioDevice = false;
+            }
+            Assert.Contains("XAudio2作成失敗", File.ReadAllText(Path.Combine(Bve.Dir, "XAudio2初期化ログ.txt")));
+            Ats.Dispose();
         }
 
         [Fact]

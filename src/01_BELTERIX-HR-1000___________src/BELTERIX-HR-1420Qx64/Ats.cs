@@ -472,7 +472,7 @@ namespace AtsPlugin
 						streamWriter.WriteLine("マスターボイスの作成成功");
 						string text = g_module_dir + "\\MotorNoise";
 						motornoise[0] = new CSourceVoice(pXAudio2, streamWriter, text + "\\0.wav");
-						for (int i = 0; i < motornoise.Length; i++)
+						for (int i = 1; i < motornoise.Length; i++)
 						{
 							if (i < 58)
 							{
@@ -498,7 +498,7 @@ namespace AtsPlugin
 			int num = g_rand_dev.Next();
 			v_base = 1400 + num % 200;
 			RealAmp = 0f;
-			voltage = 0;
+			voltage = (int)v_base;
 			time500 = 500 + num;
 			num = g_rand_dev.Next();
 			g_tmr = 0;
@@ -532,14 +532,20 @@ namespace AtsPlugin
 			CSourceVoice[] array = motornoise;
 			foreach (CSourceVoice obj in array)
 			{
-				obj.reset();
+				if (obj != null)
+				{
+					obj.reset();
+				}
 			}
 			if (pMasteringVoice != null)
 			{
 				pMasteringVoice.Dispose();
 			}
 			pMasteringVoice = null;
-			pXAudio2.Dispose();
+			if (pXAudio2 != null)
+			{
+				pXAudio2.Dispose();
+			}
 			pXAudio2 = null;
 			STD.Dispose();
 		}
@@ -1569,7 +1575,7 @@ namespace AtsPlugin
 				motornoise[m].SetFrequencyRatio(cURRENT_SET59.first * inv_speed + cURRENT_SET59.second, OperationID);
 			}
 			CURRENT_SET cURRENT_SET60 = CURRENT_SET.linear(0f, 1.1197512f, 33.4053f, 0.88802487f);
-			for (int m = 33; m < 36; m++)
+			for (int m = 33; m < 37; m++)
 			{
 				motornoise[m].SetFrequencyRatio(cURRENT_SET60.first * inv_speed + cURRENT_SET60.second, OperationID);
 			}
@@ -1589,7 +1595,7 @@ namespace AtsPlugin
 			motornoise[50].SetFrequencyRatio(0.012746973f * inv_speed, OperationID);
 			motornoise[51].SetFrequencyRatio(0.01369863f * inv_speed, OperationID);
 			motornoise[52].SetFrequencyRatio(0.015503876f * inv_speed, OperationID);
-			motornoise[53].SetFrequencyRatio(0.017301038f * vs.Speed, OperationID);
+			motornoise[53].SetFrequencyRatio(0.017301038f * inv_speed, OperationID);
 			motornoise[54].SetFrequencyRatio(0.019960081f * inv_speed, OperationID);
 			motornoise[55].SetFrequencyRatio(0.024231723f * inv_speed, OperationID);
 			motornoise[56].SetFrequencyRatio(0.024231723f * inv_speed, OperationID);
