@@ -21,6 +21,9 @@ namespace AtsPlugin{
             get; set;
         }
 
+        // Console.Outに登録する同期済みのStringWriter
+        private TextWriter Bve_StdOut_Sync { get; set; }
+
         // StringWriterのStringBuilderクラスを退避
         private StringBuilder Bve_StdOut_StringBuilder
         {
@@ -65,7 +68,8 @@ namespace AtsPlugin{
             Bve_StdOut_StringBuilder = Bve_StdOut.GetStringBuilder();
 
             //新しいConsole.Outを登録
-            Console.SetOut(Bve_StdOut);
+            Bve_StdOut_Sync = TextWriter.Synchronized(Bve_StdOut);
+            Console.SetOut(Bve_StdOut_Sync);
 
 
             //BackgroundWorkerクラスを取得
@@ -88,6 +92,7 @@ namespace AtsPlugin{
                 bgWorker1.CancelAsync();
             }
             bgWorker1.Dispose();
+            Console.SetOut(Console_StdOut);
         }
 
         /// <summary>
@@ -109,8 +114,11 @@ namespace AtsPlugin{
                 else {
                     //Console文字列があるか
                     if (Bve_StdOut_StringBuilder.Length > 0) {
-                        string Buf = Bve_StdOut_StringBuilder.ToString();
-                        Bve_StdOut_StringBuilder.Remove(0, Bve_StdOut_StringBuilder.Length);
+                        string Buf;
+                        lock (Bve_StdOut_Sync) {
+                            Buf = Bve_StdOut_StringBuilder.ToString();
+                            Bve_StdOut_StringBuilder.Remove(0, Bve_StdOut_StringBuilder.Length);
+                        }
 
                         StdOutRcvMessageEventArgs a = new StdOutRcvMessageEventArgs();
                         a.Message = Buf.Replace("\n", "").Replace("\r", "");
