@@ -470,17 +470,17 @@ namespace AtsPlugin
 					if (pXAudio2 != null && pMasteringVoice != null)
 					{
 						streamWriter.WriteLine("マスターボイスの作成成功");
-						string text = g_module_dir + "\\MotorNoise";
-						motornoise[0] = new CSourceVoice(pXAudio2, streamWriter, text + "\\0.wav");
+						string motorNoiseDir = g_module_dir + "\\MotorNoise";
+						motornoise[0] = new CSourceVoice(pXAudio2, streamWriter, motorNoiseDir + "\\0.wav");
 						for (int i = 1; i < motornoise.Length; i++)
 						{
 							if (i < 58)
 							{
-								motornoise[i] = new CSourceVoice(pXAudio2, streamWriter, text + "\\" + i + ".wav");
+								motornoise[i] = new CSourceVoice(pXAudio2, streamWriter, motorNoiseDir + "\\" + i + ".wav");
 							}
 							else if (i == 58)
 							{
-								motornoise[i] = new CSourceVoice(pXAudio2, streamWriter, text + "\\99.wav");
+								motornoise[i] = new CSourceVoice(pXAudio2, streamWriter, motorNoiseDir + "\\99.wav");
 							}
 						}
 						now = DateTime.Now;
@@ -495,12 +495,12 @@ namespace AtsPlugin
 				g_Panelmodify = true;
 			}
 			CURRENT_SET.makeTableFromCsv(g_module_dir + "\\NeedleTable\\Pressure.csv", vcsPressure, 1, "UTF-8");
-			int num = g_rand_dev.Next();
-			v_base = 1400 + num % 200;
+			int random = g_rand_dev.Next();
+			v_base = 1400 + random % 200;
 			RealAmp = 0f;
 			voltage = (int)v_base;
-			time500 = 500 + num;
-			num = g_rand_dev.Next();
+			time500 = 500 + random;
+			random = g_rand_dev.Next();
 			g_tmr = 0;
 			g_lightSW = false;
 			g_lowbeam = false;
@@ -529,12 +529,11 @@ namespace AtsPlugin
 		public static void Dispose()
 		{
 			DetailManager.GetInstance().atsDispose();
-			CSourceVoice[] array = motornoise;
-			foreach (CSourceVoice obj in array)
+			foreach (CSourceVoice voice in motornoise)
 			{
-				if (obj != null)
+				if (voice != null)
 				{
-					obj.reset();
+					voice.reset();
 				}
 			}
 			if (pMasteringVoice != null)
@@ -690,42 +689,42 @@ namespace AtsPlugin
 			g_current0_a[0] = CInvCurrent.GetInstance().getPowerNoLoadCurrent(vs.Speed * 10f, CInvCurrent.GetInstance().getPowerNotchCount() - (g_powerNotchCount - currentNotch_a));
 			g_current0_a[1] = CInvCurrent.GetInstance().getPowerNoLoadCurrent(vs.Speed * 2f, CInvCurrent.GetInstance().getPowerNotchCount() - (g_powerNotchCount - currentNotch_a));
 			g_current0_a[2] = CInvCurrent.GetInstance().getPowerNoLoadCurrent(vs.Speed, CInvCurrent.GetInstance().getPowerNotchCount() - (g_powerNotchCount - currentNotch_a));
-			float num;
-			float num2;
+			float id;
+			float iq;
 			if (vs.Current > 0f)
 			{
 				switch (currentNotch_a)
 				{
 				case 1:
-					num = Math.Max(g_current0_a[0], g_current0_a[g_current0_a.Length - 1] * 0.1f);
+					id = Math.Max(g_current0_a[0], g_current0_a[g_current0_a.Length - 1] * 0.1f);
 					break;
 				case 2:
-					num = Math.Max(g_current0_a[1], g_current0_a[g_current0_a.Length - 1] * 0.5f);
+					id = Math.Max(g_current0_a[1], g_current0_a[g_current0_a.Length - 1] * 0.5f);
 					break;
 				default:
-					num = g_current0_a[g_current0_a.Length - 1];
+					id = g_current0_a[g_current0_a.Length - 1];
 					break;
 				}
-				num2 = vs.Current - g_current0_a[g_current0_a.Length - 1];
+				iq = vs.Current - g_current0_a[g_current0_a.Length - 1];
 			}
 			else if (vs.Current < 0f)
 			{
-				num = g_brkCurrent_zero;
-				num2 = 0f - vs.Current - g_brkCurrent_zero;
+				id = g_brkCurrent_zero;
+				iq = 0f - vs.Current - g_brkCurrent_zero;
 			}
 			else
 			{
-				num = 0f;
-				num2 = 0f;
+				id = 0f;
+				iq = 0f;
 			}
-			RealAmp = (float)Math.Sqrt((double)(num * num + num2 * num2));
+			RealAmp = (float)Math.Sqrt((double)(id * id + iq * iq));
 			if (vs.Current > 0f)
 			{
-				inv_speed = Math.Abs(vs.Speed + num2 * SLIP_VELOCITY_COEFFICIENT);
+				inv_speed = Math.Abs(vs.Speed + iq * SLIP_VELOCITY_COEFFICIENT);
 			}
 			else if (vs.Current < 0f)
 			{
-				inv_speed = Math.Abs(vs.Speed - num2 * SLIP_VELOCITY_COEFFICIENT);
+				inv_speed = Math.Abs(vs.Speed - iq * SLIP_VELOCITY_COEFFICIENT);
 			}
 			else
 			{
@@ -749,21 +748,21 @@ namespace AtsPlugin
 			{
 				braketime = 0;
 				acceltime += deltaT;
-				if ((mod_rate < A_to9P - 0.05f && g_power > 0) || (g_power == 0 && num2 < accel_off_a_iq))
+				if ((mod_rate < A_to9P - 0.05f && g_power > 0) || (g_power == 0 && iq < accel_off_a_iq))
 				{
 					if (pulse_mode < 99)
 					{
 						pulse_mode = 99;
 					}
 				}
-				if ((mod_rate < A_toW3P - 0.02f && g_power > 0) || (g_power == 0 && num2 < accel_off_a_iq))
+				if ((mod_rate < A_toW3P - 0.02f && g_power > 0) || (g_power == 0 && iq < accel_off_a_iq))
 				{
 					if (pulse_mode < 9)
 					{
 						pulse_mode = 9;
 					}
 				}
-				if ((mod_rate < 0.98f && g_power > 0) || (g_power == 0 && num2 < accel_off_w3p_iq))
+				if ((mod_rate < 0.98f && g_power > 0) || (g_power == 0 && iq < accel_off_w3p_iq))
 				{
 					if (pulse_mode < 2)
 					{
@@ -807,7 +806,7 @@ namespace AtsPlugin
 				{
 					pulse_mode = 101;
 				}
-				if ((mod_rate < 1f || (result.Brake == 0 && g_power >= 0 && num2 < brake_off_w3p_iq) || (float)braketime < 750f) && (pulse_mode < 102 && (float)braketime > 50f))
+				if ((mod_rate < 1f || (result.Brake == 0 && g_power >= 0 && iq < brake_off_w3p_iq) || (float)braketime < 750f) && (pulse_mode < 102 && (float)braketime > 50f))
 				{
 					pulse_mode = 102;
 				}
@@ -815,7 +814,7 @@ namespace AtsPlugin
 				{
 					pulse_mode = 109;
 				}
-				if ((mod_rate < B_toA || (result.Brake == 0 && g_power >= 0 && num2 < brake_off_a_iq) || (float)braketime < 50f) && pulse_mode < 199)
+				if ((mod_rate < B_toA || (result.Brake == 0 && g_power >= 0 && iq < brake_off_a_iq) || (float)braketime < 50f) && pulse_mode < 199)
 				{
 					pulse_mode = 199;
 				}
@@ -990,18 +989,16 @@ namespace AtsPlugin
 			}
 			if (g_doorSW && g_doorOpenTmr > DOOR_OPEN_TIME && !g_moudourin[0].isRunning())
 			{
-				CAtsSoundLoop[] array = g_moudourin;
-				foreach (CAtsSoundLoop obj in array)
+				foreach (CAtsSoundLoop chime in g_moudourin)
 				{
-					obj.Start();
+					chime.Start();
 				}
 			}
 			if (!g_doorSW && g_moudourin[0].isRunning())
 			{
-				CAtsSoundLoop[] array2 = g_moudourin;
-				foreach (CAtsSoundLoop obj2 in array2)
+				foreach (CAtsSoundLoop chime in g_moudourin)
 				{
-					obj2.Stop();
+					chime.Stop();
 				}
 			}
 			g_doorOpenTmr += deltaT;
@@ -1014,10 +1011,9 @@ namespace AtsPlugin
 			g_chokuyobiReleaseStop.Run(p_sound);
 			g_chokuyobiON.Run(p_sound);
 			g_chokuyobiOFF.Run(p_sound);
-			CAtsSoundLoop[] array3 = g_moudourin;
-			foreach (CAtsSoundLoop obj3 in array3)
+			foreach (CAtsSoundLoop chime in g_moudourin)
 			{
-				obj3.Run(p_sound);
+				chime.Run(p_sound);
 			}
 			g_shock0.Run(p_sound);
 			g_breakerON.Run(p_sound);
@@ -1028,7 +1024,7 @@ namespace AtsPlugin
 			}
 			else if (pulse_mode == 2 && mod_rate == 1f && g_power == 0)
 			{
-				w3ratio = accel_off_w3ratio_cof_a * num2 + accel_off_w3ratio_cof_b;
+				w3ratio = accel_off_w3ratio_cof_a * iq + accel_off_w3ratio_cof_b;
 			}
 			else if (pulse_mode == 102 && mod_rate == 1f && (g_power < 0 || result.Brake > 0))
 			{
@@ -1036,7 +1032,7 @@ namespace AtsPlugin
 			}
 			else if (pulse_mode == 102 && mod_rate == 1f && g_power == 0 && result.Brake == 0)
 			{
-				w3ratio = brake_off_w3ratio_cof_a * num2 + brake_off_w3ratio_cof_b;
+				w3ratio = brake_off_w3ratio_cof_a * iq + brake_off_w3ratio_cof_b;
 			}
 			else
 			{
@@ -1051,20 +1047,20 @@ namespace AtsPlugin
 				w3ratio = 0f;
 			}
 			w3ratio1 = clamp(CURRENT_SET.slope(0f, 0f, 0.5f, 1f) * w3ratio, 0f, 1f);
-			CURRENT_SET cURRENT_SET = CURRENT_SET.linear(0.5f, 1f, 1f, 0f);
-			w3ratio3 = clamp(cURRENT_SET.first * w3ratio + cURRENT_SET.second, 0f, 1f);
+			CURRENT_SET w3ratio3Line = CURRENT_SET.linear(0.5f, 1f, 1f, 0f);
+			w3ratio3 = clamp(w3ratio3Line.first * w3ratio + w3ratio3Line.second, 0f, 1f);
 			if (vs.Current > 0f)
 			{
-				volume_ratio_a = clamp(num2 / 90f, 0f, 1f);
+				volume_ratio_a = clamp(iq / 90f, 0f, 1f);
 			}
 			else
 			{
 				volume_ratio_a = 0f;
 			}
-			float num3 = CInvCurrent.GetInstance().getBrakeCurrentMax(Math.Max(vs.Speed, 10f));
+			float brakeCurrentMax = CInvCurrent.GetInstance().getBrakeCurrentMax(Math.Max(vs.Speed, 10f));
 			if (vs.Current < 0f)
 			{
-				volume_ratio_b = clamp(num2 / Math.Min(num3 - num, 20f), 0f, 1f);
+				volume_ratio_b = clamp(iq / Math.Min(brakeCurrentMax - id, 20f), 0f, 1f);
 			}
 			else
 			{
@@ -1176,61 +1172,54 @@ namespace AtsPlugin
 			}
 			if (pulse_mode == 99 || pulse_mode == 199)
 			{
-				int[] array4 = new int[2] { 1, 13 };
-				int[] array5 = new int[7] { 5, 9, 17, 21, 25, 29, 33 };
-				int[] array6 = new int[3] { 2, 10, 14 };
-				int[] array7 = new int[6] { 6, 18, 22, 26, 30, 34 };
-				int[] array8 = new int[9] { 3, 7, 11, 15, 19, 23, 27, 31, 35 };
-				int[] array9 = new int[9] { 4, 8, 12, 16, 20, 24, 28, 32, 36 };
-				CURRENT_SET cURRENT_SET2 = CURRENT_SET.linear(mod_rateA(4f), 1f, mod_rateA(7f), 0f);
-				int[] array10 = array4;
-				foreach (int num4 in array10)
+				int[] lowVoices = new int[2] { 1, 13 };
+				int[] lowQuietVoices = new int[7] { 5, 9, 17, 21, 25, 29, 33 };
+				int[] midVoices = new int[3] { 2, 10, 14 };
+				int[] midQuietVoices = new int[6] { 6, 18, 22, 26, 30, 34 };
+				int[] highVoices = new int[9] { 3, 7, 11, 15, 19, 23, 27, 31, 35 };
+				int[] topVoices = new int[9] { 4, 8, 12, 16, 20, 24, 28, 32, 36 };
+				CURRENT_SET lowFadeOut = CURRENT_SET.linear(mod_rateA(4f), 1f, mod_rateA(7f), 0f);
+				foreach (int i in lowVoices)
 				{
-					motornoise[num4].SetVolume(clamp(cURRENT_SET2.first * mod_rate + cURRENT_SET2.second, 0f, 1f) * Math.Max(volume_ratio_a, volume_ratio_b), OperationID);
+					motornoise[i].SetVolume(clamp(lowFadeOut.first * mod_rate + lowFadeOut.second, 0f, 1f) * Math.Max(volume_ratio_a, volume_ratio_b), OperationID);
 				}
-				CURRENT_SET cURRENT_SET3 = CURRENT_SET.linear(mod_rateA(4f), 0.1f, mod_rateA(7f), 0f);
-				int[] array11 = array5;
-				foreach (int num5 in array11)
+				CURRENT_SET lowQuietFadeOut = CURRENT_SET.linear(mod_rateA(4f), 0.1f, mod_rateA(7f), 0f);
+				foreach (int i in lowQuietVoices)
 				{
-					motornoise[num5].SetVolume(clamp(cURRENT_SET3.first * mod_rate + cURRENT_SET3.second, 0f, 0.1f) * Math.Max(volume_ratio_a, volume_ratio_b), OperationID);
+					motornoise[i].SetVolume(clamp(lowQuietFadeOut.first * mod_rate + lowQuietFadeOut.second, 0f, 0.1f) * Math.Max(volume_ratio_a, volume_ratio_b), OperationID);
 				}
-				CURRENT_SET cURRENT_SET4 = CURRENT_SET.linear(mod_rateA(4f), 0f, mod_rateA(7f), 1f);
-				CURRENT_SET cURRENT_SET5 = CURRENT_SET.linear(mod_rateA(19f), 1f, mod_rateA(20f), 0f);
-				int[] array12 = array6;
-				foreach (int num6 in array12)
+				CURRENT_SET midFadeIn = CURRENT_SET.linear(mod_rateA(4f), 0f, mod_rateA(7f), 1f);
+				CURRENT_SET midFadeOut = CURRENT_SET.linear(mod_rateA(19f), 1f, mod_rateA(20f), 0f);
+				foreach (int i in midVoices)
 				{
-					motornoise[num6].SetVolume(clamp(Math.Min(cURRENT_SET4.first * mod_rate + cURRENT_SET4.second, cURRENT_SET5.first * mod_rate + cURRENT_SET5.second), 0f, 1f) * Math.Max(volume_ratio_a, volume_ratio_b), OperationID);
+					motornoise[i].SetVolume(clamp(Math.Min(midFadeIn.first * mod_rate + midFadeIn.second, midFadeOut.first * mod_rate + midFadeOut.second), 0f, 1f) * Math.Max(volume_ratio_a, volume_ratio_b), OperationID);
 				}
-				CURRENT_SET cURRENT_SET6 = CURRENT_SET.linear(mod_rateA(4f), 0f, mod_rateA(7f), 0.2f);
-				CURRENT_SET cURRENT_SET7 = CURRENT_SET.linear(mod_rateA(19f), 0.2f, mod_rateA(20f), 0f);
-				int[] array13 = array7;
-				foreach (int num7 in array13)
+				CURRENT_SET midQuietFadeIn = CURRENT_SET.linear(mod_rateA(4f), 0f, mod_rateA(7f), 0.2f);
+				CURRENT_SET midQuietFadeOut = CURRENT_SET.linear(mod_rateA(19f), 0.2f, mod_rateA(20f), 0f);
+				foreach (int i in midQuietVoices)
 				{
-					motornoise[num7].SetVolume(clamp(Math.Min(cURRENT_SET6.first * mod_rate + cURRENT_SET6.second, cURRENT_SET7.first * mod_rate + cURRENT_SET7.second), 0f, 0.2f) * Math.Max(volume_ratio_a, volume_ratio_b), OperationID);
+					motornoise[i].SetVolume(clamp(Math.Min(midQuietFadeIn.first * mod_rate + midQuietFadeIn.second, midQuietFadeOut.first * mod_rate + midQuietFadeOut.second), 0f, 0.2f) * Math.Max(volume_ratio_a, volume_ratio_b), OperationID);
 				}
-				CURRENT_SET cURRENT_SET8 = CURRENT_SET.linear(mod_rateA(10f), 0f, mod_rateA(19f), 1f);
-				CURRENT_SET cURRENT_SET9 = CURRENT_SET.linear(mod_rateA(22.5f), 1f, mod_rateA(26f), 0f);
-				int[] array14 = array8;
-				foreach (int num8 in array14)
+				CURRENT_SET highFadeIn = CURRENT_SET.linear(mod_rateA(10f), 0f, mod_rateA(19f), 1f);
+				CURRENT_SET highFadeOut = CURRENT_SET.linear(mod_rateA(22.5f), 1f, mod_rateA(26f), 0f);
+				foreach (int i in highVoices)
 				{
-					motornoise[num8].SetVolume(clamp(Math.Min(cURRENT_SET8.first * mod_rate + cURRENT_SET8.second, cURRENT_SET9.first * mod_rate + cURRENT_SET9.second), 0f, 1f) * Math.Max(volume_ratio_a, volume_ratio_b), OperationID);
+					motornoise[i].SetVolume(clamp(Math.Min(highFadeIn.first * mod_rate + highFadeIn.second, highFadeOut.first * mod_rate + highFadeOut.second), 0f, 1f) * Math.Max(volume_ratio_a, volume_ratio_b), OperationID);
 				}
 				if (mod_rate < 1f)
 				{
-					CURRENT_SET cURRENT_SET10 = CURRENT_SET.linear(mod_rateA(20f), 0f, mod_rateA(22.5f), 1f);
-					int[] array15 = array9;
-					foreach (int num9 in array15)
+					CURRENT_SET topFadeIn = CURRENT_SET.linear(mod_rateA(20f), 0f, mod_rateA(22.5f), 1f);
+					foreach (int i in topVoices)
 					{
-						motornoise[num9].SetVolume(clamp(cURRENT_SET10.first * mod_rate + cURRENT_SET10.second, 0f, 1f) * Math.Max(volume_ratio_a, volume_ratio_b), OperationID);
+						motornoise[i].SetVolume(clamp(topFadeIn.first * mod_rate + topFadeIn.second, 0f, 1f) * Math.Max(volume_ratio_a, volume_ratio_b), OperationID);
 					}
 				}
 				else
 				{
-					CURRENT_SET cURRENT_SET11 = CURRENT_SET.linear(70f, 1f, 80f, 0f);
-					int[] array16 = array9;
-					foreach (int num10 in array16)
+					CURRENT_SET topFadeOut = CURRENT_SET.linear(70f, 1f, 80f, 0f);
+					foreach (int i in topVoices)
 					{
-						motornoise[num10].SetVolume(clamp(cURRENT_SET11.first * inv_speed + cURRENT_SET11.second, 0f, 1f) * Math.Max(volume_ratio_a, volume_ratio_b), OperationID);
+						motornoise[i].SetVolume(clamp(topFadeOut.first * inv_speed + topFadeOut.second, 0f, 1f) * Math.Max(volume_ratio_a, volume_ratio_b), OperationID);
 					}
 				}
 			}
@@ -1254,9 +1243,9 @@ namespace AtsPlugin
 			}
 			else if (pulse_mode == 199 || pulse_mode == 200)
 			{
-				CURRENT_SET cURRENT_SET12 = CURRENT_SET.linear(4f, 1f, 7f, 0.1f);
-				CURRENT_SET cURRENT_SET13 = CURRENT_SET.linear(7f, 0.1f, 10f, 0f);
-				motornoise[37].SetVolume(clamp(Math.Max(cURRENT_SET12.first * inv_speed + cURRENT_SET12.second, cURRENT_SET13.first * inv_speed + cURRENT_SET13.second), 0f, 1f) * volume_ratio_b, OperationID);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(4f, 1f, 7f, 0.1f);
+				CURRENT_SET fadeOutTail = CURRENT_SET.linear(7f, 0.1f, 10f, 0f);
+				motornoise[37].SetVolume(clamp(Math.Max(fadeOut.first * inv_speed + fadeOut.second, fadeOutTail.first * inv_speed + fadeOutTail.second), 0f, 1f) * volume_ratio_b, OperationID);
 			}
 			else
 			{
@@ -1264,25 +1253,25 @@ namespace AtsPlugin
 			}
 			if (pulse_mode == 99)
 			{
-				List<CURRENT_SET> points2 = new List<CURRENT_SET>
+				List<CURRENT_SET> points = new List<CURRENT_SET>
 				{
 					new CURRENT_SET(4f, 0f),
 					new CURRENT_SET(7f, 0.2f),
 					new CURRENT_SET(22.5f, 1f),
 					new CURRENT_SET(26f, 0f)
 				};
-				motornoise[38].SetVolume(clamp(CURRENT_SET.interpolation(inv_speed, points2), 0f, 1f) * volume_ratio_a, OperationID);
+				motornoise[38].SetVolume(clamp(CURRENT_SET.interpolation(inv_speed, points), 0f, 1f) * volume_ratio_a, OperationID);
 			}
 			else if (pulse_mode == 199)
 			{
-				List<CURRENT_SET> points3 = new List<CURRENT_SET>
+				List<CURRENT_SET> points = new List<CURRENT_SET>
 				{
 					new CURRENT_SET(4f, 0f),
 					new CURRENT_SET(7f, 0.2f),
 					new CURRENT_SET(19f, 1f),
 					new CURRENT_SET(26f, 0f)
 				};
-				motornoise[38].SetVolume(clamp(CURRENT_SET.interpolation(inv_speed, points3), 0f, 1f) * volume_ratio_b, OperationID);
+				motornoise[38].SetVolume(clamp(CURRENT_SET.interpolation(inv_speed, points), 0f, 1f) * volume_ratio_b, OperationID);
 			}
 			else
 			{
@@ -1290,15 +1279,15 @@ namespace AtsPlugin
 			}
 			if (pulse_mode == 99)
 			{
-				CURRENT_SET cURRENT_SET14 = CURRENT_SET.linear(22.5f, 0f, 26f, 1f);
-				CURRENT_SET cURRENT_SET15 = CURRENT_SET.linear(26f, 1f, 33.4f, 0.5f);
-				motornoise[39].SetVolume(clamp(Math.Min(cURRENT_SET14.first * inv_speed + cURRENT_SET14.second, cURRENT_SET15.first * inv_speed + cURRENT_SET15.second), 0f, 1f) * volume_ratio_a, OperationID);
+				CURRENT_SET fadeIn = CURRENT_SET.linear(22.5f, 0f, 26f, 1f);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(26f, 1f, 33.4f, 0.5f);
+				motornoise[39].SetVolume(clamp(Math.Min(fadeIn.first * inv_speed + fadeIn.second, fadeOut.first * inv_speed + fadeOut.second), 0f, 1f) * volume_ratio_a, OperationID);
 			}
 			else if (pulse_mode == 199 || pulse_mode == 109)
 			{
-				CURRENT_SET cURRENT_SET16 = CURRENT_SET.linear(19f, 0f, 26f, 1f);
-				CURRENT_SET cURRENT_SET17 = CURRENT_SET.linear(26f, 1f, 33.4f, 0.5f);
-				motornoise[39].SetVolume(clamp(Math.Min(cURRENT_SET16.first * inv_speed + cURRENT_SET16.second, cURRENT_SET17.first * inv_speed + cURRENT_SET17.second), 0f, 1f) * volume_ratio_b, OperationID);
+				CURRENT_SET fadeIn = CURRENT_SET.linear(19f, 0f, 26f, 1f);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(26f, 1f, 33.4f, 0.5f);
+				motornoise[39].SetVolume(clamp(Math.Min(fadeIn.first * inv_speed + fadeIn.second, fadeOut.first * inv_speed + fadeOut.second), 0f, 1f) * volume_ratio_b, OperationID);
 			}
 			else
 			{
@@ -1310,8 +1299,8 @@ namespace AtsPlugin
 			}
 			else if (pulse_mode == 2)
 			{
-				CURRENT_SET cURRENT_SET18 = CURRENT_SET.linear(A_toW3P, 1f, mod_rateA(41f), 0f);
-				motornoise[40].SetVolume(clamp(cURRENT_SET18.first * mod_rate + cURRENT_SET18.second, 0f, 1f) * volume_ratio_a, OperationID);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(A_toW3P, 1f, mod_rateA(41f), 0f);
+				motornoise[40].SetVolume(clamp(fadeOut.first * mod_rate + fadeOut.second, 0f, 1f) * volume_ratio_a, OperationID);
 			}
 			else
 			{
@@ -1319,19 +1308,19 @@ namespace AtsPlugin
 			}
 			if (pulse_mode == 2 && (((float)acceltime > 950f || (double)mod_rate < (double)mod_rateA(41.4f)) && currentNotch_a >= 3))
 			{
-				CURRENT_SET cURRENT_SET19 = CURRENT_SET.linear(A_toW3P, 0f, mod_rateA(41f), 1f);
-				CURRENT_SET cURRENT_SET20 = CURRENT_SET.linear(mod_rateA(41.4f), 1f, 1f, 0f);
-				motornoise[41].SetVolume(clamp(Math.Min(cURRENT_SET19.first * mod_rate + cURRENT_SET19.second, cURRENT_SET20.first * mod_rate + cURRENT_SET20.second), 0f, 1f) * volume_ratio_a, OperationID);
+				CURRENT_SET fadeIn = CURRENT_SET.linear(A_toW3P, 0f, mod_rateA(41f), 1f);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(mod_rateA(41.4f), 1f, 1f, 0f);
+				motornoise[41].SetVolume(clamp(Math.Min(fadeIn.first * mod_rate + fadeIn.second, fadeOut.first * mod_rate + fadeOut.second), 0f, 1f) * volume_ratio_a, OperationID);
 			}
 			else if (pulse_mode == 2)
 			{
-				CURRENT_SET cURRENT_SET21 = CURRENT_SET.linear(70f, 1f, 80f, 0f);
-				motornoise[41].SetVolume(clamp(cURRENT_SET21.first * inv_speed + cURRENT_SET21.second, 0f, 1f) * volume_ratio_a * w3ratio3, OperationID);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(70f, 1f, 80f, 0f);
+				motornoise[41].SetVolume(clamp(fadeOut.first * inv_speed + fadeOut.second, 0f, 1f) * volume_ratio_a * w3ratio3, OperationID);
 			}
 			else if (pulse_mode == 102 && mod_rate == 1f)
 			{
-				CURRENT_SET cURRENT_SET22 = CURRENT_SET.linear(70f, 1f, 80f, 0f);
-				motornoise[41].SetVolume(clamp(cURRENT_SET22.first * inv_speed + cURRENT_SET22.second, 0f, 1f) * volume_ratio_b * w3ratio3, OperationID);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(70f, 1f, 80f, 0f);
+				motornoise[41].SetVolume(clamp(fadeOut.first * inv_speed + fadeOut.second, 0f, 1f) * volume_ratio_b * w3ratio3, OperationID);
 			}
 			else
 			{
@@ -1339,13 +1328,13 @@ namespace AtsPlugin
 			}
 			if (pulse_mode == 2 && mod_rate < 1f)
 			{
-				CURRENT_SET cURRENT_SET23 = CURRENT_SET.linear(mod_rateA(41.4f), 0f, 1f, 1f);
-				motornoise[42].SetVolume(clamp(cURRENT_SET23.first * mod_rate + cURRENT_SET23.second, 0f, 1f) * volume_ratio_a, OperationID);
+				CURRENT_SET fadeIn = CURRENT_SET.linear(mod_rateA(41.4f), 0f, 1f, 1f);
+				motornoise[42].SetVolume(clamp(fadeIn.first * mod_rate + fadeIn.second, 0f, 1f) * volume_ratio_a, OperationID);
 			}
 			else if ((pulse_mode == 1 || pulse_mode == 2) && mod_rate == 1f)
 			{
-				CURRENT_SET cURRENT_SET24 = CURRENT_SET.linear(52f, 1f, 54f, 0f);
-				motornoise[42].SetVolume(clamp(cURRENT_SET24.first * inv_speed + cURRENT_SET24.second, 0f, 1f) * volume_ratio_a * w3ratio1, OperationID);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(52f, 1f, 54f, 0f);
+				motornoise[42].SetVolume(clamp(fadeOut.first * inv_speed + fadeOut.second, 0f, 1f) * volume_ratio_a * w3ratio1, OperationID);
 			}
 			else
 			{
@@ -1353,9 +1342,9 @@ namespace AtsPlugin
 			}
 			if ((pulse_mode == 1 || pulse_mode == 2) && mod_rate == 1f)
 			{
-				CURRENT_SET cURRENT_SET25 = CURRENT_SET.linear(47f, 0f, 52f, 1f);
-				CURRENT_SET cURRENT_SET26 = CURRENT_SET.linear(57f, 1f, 60f, 0f);
-				motornoise[43].SetVolume(clamp(Math.Min(cURRENT_SET25.first * inv_speed + cURRENT_SET25.second, cURRENT_SET26.first * inv_speed + cURRENT_SET26.second), 0f, 1f) * volume_ratio_a * w3ratio1, OperationID);
+				CURRENT_SET fadeIn = CURRENT_SET.linear(47f, 0f, 52f, 1f);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(57f, 1f, 60f, 0f);
+				motornoise[43].SetVolume(clamp(Math.Min(fadeIn.first * inv_speed + fadeIn.second, fadeOut.first * inv_speed + fadeOut.second), 0f, 1f) * volume_ratio_a * w3ratio1, OperationID);
 			}
 			else
 			{
@@ -1363,9 +1352,9 @@ namespace AtsPlugin
 			}
 			if ((pulse_mode == 1 || pulse_mode == 2) && mod_rate == 1f)
 			{
-				CURRENT_SET cURRENT_SET27 = CURRENT_SET.linear(55f, 0f, 57f, 1f);
-				CURRENT_SET cURRENT_SET28 = CURRENT_SET.linear(63f, 1f, 65f, 0f);
-				motornoise[44].SetVolume(clamp(Math.Min(cURRENT_SET27.first * inv_speed + cURRENT_SET27.second, cURRENT_SET28.first * inv_speed + cURRENT_SET28.second), 0f, 1f) * volume_ratio_a * w3ratio1, OperationID);
+				CURRENT_SET fadeIn = CURRENT_SET.linear(55f, 0f, 57f, 1f);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(63f, 1f, 65f, 0f);
+				motornoise[44].SetVolume(clamp(Math.Min(fadeIn.first * inv_speed + fadeIn.second, fadeOut.first * inv_speed + fadeOut.second), 0f, 1f) * volume_ratio_a * w3ratio1, OperationID);
 			}
 			else
 			{
@@ -1373,9 +1362,9 @@ namespace AtsPlugin
 			}
 			if ((pulse_mode == 1 || pulse_mode == 2) && mod_rate == 1f)
 			{
-				CURRENT_SET cURRENT_SET29 = CURRENT_SET.linear(63f, 0f, 65f, 1f);
-				CURRENT_SET cURRENT_SET30 = CURRENT_SET.linear(65f, 1f, 73f, 0f);
-				motornoise[45].SetVolume(clamp(Math.Min(cURRENT_SET29.first * inv_speed + cURRENT_SET29.second, cURRENT_SET30.first * inv_speed + cURRENT_SET30.second), 0f, 1f) * volume_ratio_a * w3ratio1, OperationID);
+				CURRENT_SET fadeIn = CURRENT_SET.linear(63f, 0f, 65f, 1f);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(65f, 1f, 73f, 0f);
+				motornoise[45].SetVolume(clamp(Math.Min(fadeIn.first * inv_speed + fadeIn.second, fadeOut.first * inv_speed + fadeOut.second), 0f, 1f) * volume_ratio_a * w3ratio1, OperationID);
 			}
 			else
 			{
@@ -1383,9 +1372,9 @@ namespace AtsPlugin
 			}
 			if ((pulse_mode == 1 || pulse_mode == 2) && mod_rate == 1f)
 			{
-				CURRENT_SET cURRENT_SET31 = CURRENT_SET.linear(65f, 0f, 73f, 1f);
-				CURRENT_SET cURRENT_SET32 = CURRENT_SET.linear(73f, 1f, 80f, 0f);
-				motornoise[46].SetVolume(clamp(Math.Min(cURRENT_SET31.first * inv_speed + cURRENT_SET31.second, cURRENT_SET32.first * inv_speed + cURRENT_SET32.second), 0f, 1f) * volume_ratio_a * w3ratio1, OperationID);
+				CURRENT_SET fadeIn = CURRENT_SET.linear(65f, 0f, 73f, 1f);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(73f, 1f, 80f, 0f);
+				motornoise[46].SetVolume(clamp(Math.Min(fadeIn.first * inv_speed + fadeIn.second, fadeOut.first * inv_speed + fadeOut.second), 0f, 1f) * volume_ratio_a * w3ratio1, OperationID);
 			}
 			else
 			{
@@ -1393,9 +1382,9 @@ namespace AtsPlugin
 			}
 			if ((pulse_mode == 1 || pulse_mode == 2) && mod_rate == 1f)
 			{
-				CURRENT_SET cURRENT_SET33 = CURRENT_SET.linear(73f, 0f, 80f, 1f);
-				CURRENT_SET cURRENT_SET34 = CURRENT_SET.linear(80f, 1f, 92f, 0f);
-				motornoise[47].SetVolume(clamp(Math.Min(cURRENT_SET33.first * inv_speed + cURRENT_SET33.second, cURRENT_SET34.first * inv_speed + cURRENT_SET34.second), 0f, 1f) * volume_ratio_a * w3ratio1, OperationID);
+				CURRENT_SET fadeIn = CURRENT_SET.linear(73f, 0f, 80f, 1f);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(80f, 1f, 92f, 0f);
+				motornoise[47].SetVolume(clamp(Math.Min(fadeIn.first * inv_speed + fadeIn.second, fadeOut.first * inv_speed + fadeOut.second), 0f, 1f) * volume_ratio_a * w3ratio1, OperationID);
 			}
 			else
 			{
@@ -1403,18 +1392,18 @@ namespace AtsPlugin
 			}
 			if ((pulse_mode == 1 || pulse_mode == 2) && mod_rate == 1f)
 			{
-				List<CURRENT_SET> points4 = new List<CURRENT_SET>
+				List<CURRENT_SET> points = new List<CURRENT_SET>
 				{
 					new CURRENT_SET(80f, 0f),
 					new CURRENT_SET(92f, 1f),
 					new CURRENT_SET(101f, 0.7f),
 					new CURRENT_SET(160f, 0f)
 				};
-				motornoise[48].SetVolume(clamp(CURRENT_SET.interpolation(inv_speed, points4), 0f, 1f) * volume_ratio_a * w3ratio1, OperationID);
+				motornoise[48].SetVolume(clamp(CURRENT_SET.interpolation(inv_speed, points), 0f, 1f) * volume_ratio_a * w3ratio1, OperationID);
 			}
 			else if ((pulse_mode == 101 || pulse_mode == 102) && mod_rate == 1f)
 			{
-				List<CURRENT_SET> points5 = new List<CURRENT_SET>
+				List<CURRENT_SET> points = new List<CURRENT_SET>
 				{
 					new CURRENT_SET(80f, 0f),
 					new CURRENT_SET(92f, 1f),
@@ -1422,7 +1411,7 @@ namespace AtsPlugin
 					new CURRENT_SET(105f, 0.2f),
 					new CURRENT_SET(160f, 0f)
 				};
-				motornoise[48].SetVolume(clamp(CURRENT_SET.interpolation(inv_speed, points5), 0f, 1f) * volume_ratio_b * w3ratio1, OperationID);
+				motornoise[48].SetVolume(clamp(CURRENT_SET.interpolation(inv_speed, points), 0f, 1f) * volume_ratio_b * w3ratio1, OperationID);
 			}
 			else
 			{
@@ -1430,15 +1419,15 @@ namespace AtsPlugin
 			}
 			if ((pulse_mode == 1 || pulse_mode == 2) && mod_rate == 1f)
 			{
-				CURRENT_SET cURRENT_SET35 = CURRENT_SET.linear(97f, 0f, 99f, 1f);
-				CURRENT_SET cURRENT_SET36 = CURRENT_SET.linear(101f, 1f, 105f, 0f);
-				motornoise[49].SetVolume(clamp(Math.Min(cURRENT_SET35.first * inv_speed + cURRENT_SET35.second, cURRENT_SET36.first * inv_speed + cURRENT_SET36.second), 0f, 1f) * volume_ratio_a * w3ratio1, OperationID);
+				CURRENT_SET fadeIn = CURRENT_SET.linear(97f, 0f, 99f, 1f);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(101f, 1f, 105f, 0f);
+				motornoise[49].SetVolume(clamp(Math.Min(fadeIn.first * inv_speed + fadeIn.second, fadeOut.first * inv_speed + fadeOut.second), 0f, 1f) * volume_ratio_a * w3ratio1, OperationID);
 			}
 			else if ((pulse_mode == 101 || pulse_mode == 102) && mod_rate == 1f)
 			{
-				CURRENT_SET cURRENT_SET37 = CURRENT_SET.linear(97f, 0f, 99f, 1f);
-				CURRENT_SET cURRENT_SET38 = CURRENT_SET.linear(101f, 1f, 105f, 0f);
-				motornoise[49].SetVolume(clamp(Math.Min(cURRENT_SET37.first * inv_speed + cURRENT_SET37.second, cURRENT_SET38.first * inv_speed + cURRENT_SET38.second), 0f, 1f) * volume_ratio_b * w3ratio1, OperationID);
+				CURRENT_SET fadeIn = CURRENT_SET.linear(97f, 0f, 99f, 1f);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(101f, 1f, 105f, 0f);
+				motornoise[49].SetVolume(clamp(Math.Min(fadeIn.first * inv_speed + fadeIn.second, fadeOut.first * inv_speed + fadeOut.second), 0f, 1f) * volume_ratio_b * w3ratio1, OperationID);
 			}
 			else
 			{
@@ -1446,9 +1435,9 @@ namespace AtsPlugin
 			}
 			if ((pulse_mode == 101 || pulse_mode == 102) && mod_rate == 1f)
 			{
-				CURRENT_SET cURRENT_SET39 = CURRENT_SET.linear(73f, 0f, 80f, 1f);
-				CURRENT_SET cURRENT_SET40 = CURRENT_SET.linear(80f, 1f, 92f, 0f);
-				motornoise[50].SetVolume(clamp(Math.Min(cURRENT_SET39.first * inv_speed + cURRENT_SET39.second, cURRENT_SET40.first * inv_speed + cURRENT_SET40.second), 0f, 1f) * volume_ratio_b * w3ratio1, OperationID);
+				CURRENT_SET fadeIn = CURRENT_SET.linear(73f, 0f, 80f, 1f);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(80f, 1f, 92f, 0f);
+				motornoise[50].SetVolume(clamp(Math.Min(fadeIn.first * inv_speed + fadeIn.second, fadeOut.first * inv_speed + fadeOut.second), 0f, 1f) * volume_ratio_b * w3ratio1, OperationID);
 			}
 			else
 			{
@@ -1456,9 +1445,9 @@ namespace AtsPlugin
 			}
 			if ((pulse_mode == 101 || pulse_mode == 102) && mod_rate == 1f)
 			{
-				CURRENT_SET cURRENT_SET41 = CURRENT_SET.linear(64f, 0f, 70f, 1f);
-				CURRENT_SET cURRENT_SET42 = CURRENT_SET.linear(73f, 1f, 77f, 0f);
-				motornoise[51].SetVolume(clamp(Math.Min(cURRENT_SET41.first * inv_speed + cURRENT_SET41.second, cURRENT_SET42.first * inv_speed + cURRENT_SET42.second), 0f, 1f) * volume_ratio_b * w3ratio1, OperationID);
+				CURRENT_SET fadeIn = CURRENT_SET.linear(64f, 0f, 70f, 1f);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(73f, 1f, 77f, 0f);
+				motornoise[51].SetVolume(clamp(Math.Min(fadeIn.first * inv_speed + fadeIn.second, fadeOut.first * inv_speed + fadeOut.second), 0f, 1f) * volume_ratio_b * w3ratio1, OperationID);
 			}
 			else
 			{
@@ -1466,9 +1455,9 @@ namespace AtsPlugin
 			}
 			if ((pulse_mode == 101 || pulse_mode == 102) && mod_rate == 1f)
 			{
-				CURRENT_SET cURRENT_SET43 = CURRENT_SET.linear(57f, 0f, 62f, 1f);
-				CURRENT_SET cURRENT_SET44 = CURRENT_SET.linear(68f, 1f, 70f, 0f);
-				motornoise[52].SetVolume(clamp(Math.Min(cURRENT_SET43.first * inv_speed + cURRENT_SET43.second, cURRENT_SET44.first * inv_speed + cURRENT_SET44.second), 0f, 1f) * volume_ratio_b * w3ratio1, OperationID);
+				CURRENT_SET fadeIn = CURRENT_SET.linear(57f, 0f, 62f, 1f);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(68f, 1f, 70f, 0f);
+				motornoise[52].SetVolume(clamp(Math.Min(fadeIn.first * inv_speed + fadeIn.second, fadeOut.first * inv_speed + fadeOut.second), 0f, 1f) * volume_ratio_b * w3ratio1, OperationID);
 			}
 			else
 			{
@@ -1476,9 +1465,9 @@ namespace AtsPlugin
 			}
 			if ((pulse_mode == 101 || pulse_mode == 102) && mod_rate == 1f)
 			{
-				CURRENT_SET cURRENT_SET45 = CURRENT_SET.linear(53f, 0f, 55f, 1f);
-				CURRENT_SET cURRENT_SET46 = CURRENT_SET.linear(62f, 1f, 64f, 0f);
-				motornoise[53].SetVolume(clamp(Math.Min(cURRENT_SET45.first * inv_speed + cURRENT_SET45.second, cURRENT_SET46.first * inv_speed + cURRENT_SET46.second), 0f, 1f) * volume_ratio_b * w3ratio1, OperationID);
+				CURRENT_SET fadeIn = CURRENT_SET.linear(53f, 0f, 55f, 1f);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(62f, 1f, 64f, 0f);
+				motornoise[53].SetVolume(clamp(Math.Min(fadeIn.first * inv_speed + fadeIn.second, fadeOut.first * inv_speed + fadeOut.second), 0f, 1f) * volume_ratio_b * w3ratio1, OperationID);
 			}
 			else
 			{
@@ -1486,8 +1475,8 @@ namespace AtsPlugin
 			}
 			if ((pulse_mode == 101 || pulse_mode == 102) && mod_rate == 1f)
 			{
-				CURRENT_SET cURRENT_SET47 = CURRENT_SET.linear(55f, 1f, 57f, 0f);
-				motornoise[54].SetVolume(clamp(cURRENT_SET47.first * inv_speed + cURRENT_SET47.second, 0f, 1f) * volume_ratio_b * w3ratio1, OperationID);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(55f, 1f, 57f, 0f);
+				motornoise[54].SetVolume(clamp(fadeOut.first * inv_speed + fadeOut.second, 0f, 1f) * volume_ratio_b * w3ratio1, OperationID);
 			}
 			else
 			{
@@ -1495,8 +1484,8 @@ namespace AtsPlugin
 			}
 			if (pulse_mode == 102 && mod_rate < 1f)
 			{
-				CURRENT_SET cURRENT_SET48 = CURRENT_SET.linear(B_to9P, 0f, 1f, 1f);
-				motornoise[55].SetVolume(clamp(cURRENT_SET48.first * mod_rate + cURRENT_SET48.second, 0f, 1f) * volume_ratio_b, OperationID);
+				CURRENT_SET fadeIn = CURRENT_SET.linear(B_to9P, 0f, 1f, 1f);
+				motornoise[55].SetVolume(clamp(fadeIn.first * mod_rate + fadeIn.second, 0f, 1f) * volume_ratio_b, OperationID);
 			}
 			else
 			{
@@ -1504,13 +1493,13 @@ namespace AtsPlugin
 			}
 			if (pulse_mode == 102)
 			{
-				CURRENT_SET cURRENT_SET49 = CURRENT_SET.linear(B_to9P, 1f, 1f, 0f);
-				motornoise[56].SetVolume(clamp(cURRENT_SET49.first * mod_rate + cURRENT_SET49.second, 0f, 1f) * volume_ratio_b, OperationID);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(B_to9P, 1f, 1f, 0f);
+				motornoise[56].SetVolume(clamp(fadeOut.first * mod_rate + fadeOut.second, 0f, 1f) * volume_ratio_b, OperationID);
 			}
 			else if (pulse_mode == 109)
 			{
-				CURRENT_SET cURRENT_SET50 = CURRENT_SET.linear(mod_rateB(40.9f), 0f, B_to9P, 1f);
-				motornoise[56].SetVolume(clamp(cURRENT_SET50.first * mod_rate + cURRENT_SET50.second, 0f, 1f) * volume_ratio_b, OperationID);
+				CURRENT_SET fadeIn = CURRENT_SET.linear(mod_rateB(40.9f), 0f, B_to9P, 1f);
+				motornoise[56].SetVolume(clamp(fadeIn.first * mod_rate + fadeIn.second, 0f, 1f) * volume_ratio_b, OperationID);
 			}
 			else
 			{
@@ -1518,8 +1507,8 @@ namespace AtsPlugin
 			}
 			if (pulse_mode == 109)
 			{
-				CURRENT_SET cURRENT_SET51 = CURRENT_SET.linear(mod_rateB(40.9f), 1f, B_to9P, 0f);
-				motornoise[57].SetVolume(clamp(cURRENT_SET51.first * mod_rate + cURRENT_SET51.second, 0f, 1f) * volume_ratio_b, OperationID);
+				CURRENT_SET fadeOut = CURRENT_SET.linear(mod_rateB(40.9f), 1f, B_to9P, 0f);
+				motornoise[57].SetVolume(clamp(fadeOut.first * mod_rate + fadeOut.second, 0f, 1f) * volume_ratio_b, OperationID);
 			}
 			else
 			{
@@ -1527,8 +1516,8 @@ namespace AtsPlugin
 			}
 			if (pulse_mode == 200)
 			{
-				CURRENT_SET cURRENT_SET52 = CURRENT_SET.linear(0f, 0.5f, 0.5f, 1f);
-				motornoise[58].SetVolume(clamp(cURRENT_SET52.first * inv_speed + cURRENT_SET52.second, 0f, 1f) * volume_ratio_b, OperationID);
+				CURRENT_SET fadeIn = CURRENT_SET.linear(0f, 0.5f, 0.5f, 1f);
+				motornoise[58].SetVolume(clamp(fadeIn.first * inv_speed + fadeIn.second, 0f, 1f) * volume_ratio_b, OperationID);
 			}
 			else
 			{
@@ -1539,45 +1528,45 @@ namespace AtsPlugin
 			motornoise[2].SetFrequencyRatio(1f, OperationID);
 			motornoise[3].SetFrequencyRatio(1f, OperationID);
 			motornoise[4].SetFrequencyRatio(1f, OperationID);
-			CURRENT_SET cURRENT_SET53 = CURRENT_SET.linear(0f, 0.98717946f, 33.4053f, 1.0100733f);
+			CURRENT_SET pitch5to8 = CURRENT_SET.linear(0f, 0.98717946f, 33.4053f, 1.0100733f);
 			for (int m = 5; m < 9; m++)
 			{
-				motornoise[m].SetFrequencyRatio(cURRENT_SET53.first * inv_speed + cURRENT_SET53.second, OperationID);
+				motornoise[m].SetFrequencyRatio(pitch5to8.first * inv_speed + pitch5to8.second, OperationID);
 			}
-			CURRENT_SET cURRENT_SET54 = CURRENT_SET.linear(0f, 0.9677419f, 33.4053f, 1.030914f);
+			CURRENT_SET pitch9to12 = CURRENT_SET.linear(0f, 0.9677419f, 33.4053f, 1.030914f);
 			for (int m = 9; m < 13; m++)
 			{
-				motornoise[m].SetFrequencyRatio(cURRENT_SET54.first * inv_speed + cURRENT_SET54.second, OperationID);
+				motornoise[m].SetFrequencyRatio(pitch9to12.first * inv_speed + pitch9to12.second, OperationID);
 			}
-			CURRENT_SET cURRENT_SET55 = CURRENT_SET.linear(0f, 0.9447853f, 33.4053f, 1.0503944f);
+			CURRENT_SET pitch13to16 = CURRENT_SET.linear(0f, 0.9447853f, 33.4053f, 1.0503944f);
 			for (int m = 13; m < 17; m++)
 			{
-				motornoise[m].SetFrequencyRatio(cURRENT_SET55.first * inv_speed + cURRENT_SET55.second, OperationID);
+				motornoise[m].SetFrequencyRatio(pitch13to16.first * inv_speed + pitch13to16.second, OperationID);
 			}
-			CURRENT_SET cURRENT_SET56 = CURRENT_SET.linear(0f, 0.906801f, 33.4053f, 1.0856423f);
+			CURRENT_SET pitch17to20 = CURRENT_SET.linear(0f, 0.906801f, 33.4053f, 1.0856423f);
 			for (int m = 17; m < 21; m++)
 			{
-				motornoise[m].SetFrequencyRatio(cURRENT_SET56.first * inv_speed + cURRENT_SET56.second, OperationID);
+				motornoise[m].SetFrequencyRatio(pitch17to20.first * inv_speed + pitch17to20.second, OperationID);
 			}
-			CURRENT_SET cURRENT_SET57 = CURRENT_SET.linear(0f, 1.0117316f, 33.4053f, 0.9906147f);
+			CURRENT_SET pitch21to24 = CURRENT_SET.linear(0f, 1.0117316f, 33.4053f, 0.9906147f);
 			for (int m = 21; m < 25; m++)
 			{
-				motornoise[m].SetFrequencyRatio(cURRENT_SET57.first * inv_speed + cURRENT_SET57.second, OperationID);
+				motornoise[m].SetFrequencyRatio(pitch21to24.first * inv_speed + pitch21to24.second, OperationID);
 			}
-			CURRENT_SET cURRENT_SET58 = CURRENT_SET.linear(0f, 1.0155532f, 33.4053f, 0.9862142f);
+			CURRENT_SET pitch25to28 = CURRENT_SET.linear(0f, 1.0155532f, 33.4053f, 0.9862142f);
 			for (int m = 25; m < 29; m++)
 			{
-				motornoise[m].SetFrequencyRatio(cURRENT_SET58.first * inv_speed + cURRENT_SET58.second, OperationID);
+				motornoise[m].SetFrequencyRatio(pitch25to28.first * inv_speed + pitch25to28.second, OperationID);
 			}
-			CURRENT_SET cURRENT_SET59 = CURRENT_SET.linear(0f, 1.0350456f, 33.4053f, 0.9731157f);
+			CURRENT_SET pitch29to32 = CURRENT_SET.linear(0f, 1.0350456f, 33.4053f, 0.9731157f);
 			for (int m = 29; m < 33; m++)
 			{
-				motornoise[m].SetFrequencyRatio(cURRENT_SET59.first * inv_speed + cURRENT_SET59.second, OperationID);
+				motornoise[m].SetFrequencyRatio(pitch29to32.first * inv_speed + pitch29to32.second, OperationID);
 			}
-			CURRENT_SET cURRENT_SET60 = CURRENT_SET.linear(0f, 1.1197512f, 33.4053f, 0.88802487f);
+			CURRENT_SET pitch33to36 = CURRENT_SET.linear(0f, 1.1197512f, 33.4053f, 0.88802487f);
 			for (int m = 33; m < 37; m++)
 			{
-				motornoise[m].SetFrequencyRatio(cURRENT_SET60.first * inv_speed + cURRENT_SET60.second, OperationID);
+				motornoise[m].SetFrequencyRatio(pitch33to36.first * inv_speed + pitch33to36.second, OperationID);
 			}
 			motornoise[37].SetFrequencyRatio(0.15384616f * inv_speed, OperationID);
 			motornoise[38].SetFrequencyRatio(0.06279126f * inv_speed, OperationID);
@@ -1867,10 +1856,9 @@ namespace AtsPlugin
 			DetailManager.GetInstance().atsDoorClose();
 			g_pilotlamp = true;
 			g_SrdrOn.Start();
-			CAtsSoundLoop[] array = g_moudourin;
-			foreach (CAtsSoundLoop obj in array)
+			foreach (CAtsSoundLoop chime in g_moudourin)
 			{
-				obj.Stop();
+				chime.Stop();
 			}
 		}
 
