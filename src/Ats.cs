@@ -364,7 +364,7 @@ namespace AtsPlugin
 
 		private static float w3ratio1;
 
-		private static CSourceVoice[] motornoise = new CSourceVoice[59];
+		private static CSourceVoice[] motornoise = new CSourceVoice[NUM_OF_MOTOR_NOISE];
 
 		private static float g_A_Atime;
 
@@ -552,7 +552,7 @@ namespace AtsPlugin
 		public static int GetPluginVersion()
 		{
 			DetailManager.GetInstance().atsGetPluginVersion();
-			return 131072;
+			return ATS_VERSION;
 		}
 
 		public static void SetVehicleSpec(ATS_VEHICLESPEC vspec)
@@ -733,11 +733,11 @@ namespace AtsPlugin
 			inv_freq = spdToF(inv_speed);
 			if (vs.Current > 0f)
 			{
-				motor_voltage = clamp(inv_freq / 59.7f * 1479f, 0f, voltage);
+				motor_voltage = clamp(inv_freq / f_base_a * v_base_a, 0f, voltage);
 			}
 			else if (vs.Current < 0f)
 			{
-				motor_voltage = clamp(inv_freq / 64f * 1424f, 0f, voltage);
+				motor_voltage = clamp(inv_freq / f_base_b * v_base_b, 0f, voltage);
 			}
 			else
 			{
@@ -773,15 +773,15 @@ namespace AtsPlugin
 				{
 					pulse_mode = 99;
 				}
-				if (mod_rate > A_to9P && pulse_mode > 9 && (float)acceltime > 450f && g_power > 0)
+				if (mod_rate > A_to9P && pulse_mode > 9 && acceltime > ACCEL_ON_A_TIME && g_power > 0)
 				{
 					pulse_mode = 9;
 				}
-				if (mod_rate > A_toW3P && currentNotch_a >= 3 && pulse_mode > 2 && (float)acceltime > 450f && g_power > 0)
+				if (mod_rate > A_toW3P && currentNotch_a >= 3 && pulse_mode > 2 && acceltime > ACCEL_ON_A_TIME && g_power > 0)
 				{
 					pulse_mode = 2;
 				}
-				if (mod_rate == 1f && currentNotch_a >= 3 && pulse_mode >= 1 && (float)acceltime > 950f && g_power > 0)
+				if (mod_rate == 1f && currentNotch_a >= 3 && pulse_mode >= 1 && acceltime > ACCEL_ON_W3P_TIME && g_power > 0)
 				{
 					pulse_mode = 1;
 				}
@@ -794,19 +794,19 @@ namespace AtsPlugin
 				{
 					pulse_mode = 9;
 				}
-				if (mod_rate > B_to9P + 0.02f && ((result.Brake != 0 || g_power < 0) && pulse_mode > 102 && (float)braketime > 50f))
+				if (mod_rate > B_to9P + 0.02f && ((result.Brake != 0 || g_power < 0) && pulse_mode > 102 && braketime > BRAKE_ON_A_TIME))
 				{
 					pulse_mode = 102;
 				}
-				if (vs.Speed > fToSpd(64f) * (float)voltage / 1650f + 3f && ((result.Brake != 0 || g_power < 0) && pulse_mode > 101 && (float)braketime > 750f))
+				if (vs.Speed > fToSpd(f_base_b) * (float)voltage / 1650f + 3f && ((result.Brake != 0 || g_power < 0) && pulse_mode > 101 && braketime > BRAKE_ON_W3P_TIME))
 				{
 					pulse_mode = 101;
 				}
-				if (mod_rate == 1f && (float)braketime > 750f && pulse_mode <= 101)
+				if (mod_rate == 1f && braketime > BRAKE_ON_W3P_TIME && pulse_mode <= 101)
 				{
 					pulse_mode = 101;
 				}
-				if ((mod_rate < 1f || (result.Brake == 0 && g_power >= 0 && iq < brake_off_w3p_iq) || (float)braketime < 750f) && (pulse_mode < 102 && (float)braketime > 50f))
+				if ((mod_rate < 1f || (result.Brake == 0 && g_power >= 0 && iq < brake_off_w3p_iq) || braketime < BRAKE_ON_W3P_TIME) && (pulse_mode < 102 && braketime > BRAKE_ON_A_TIME))
 				{
 					pulse_mode = 102;
 				}
@@ -814,7 +814,7 @@ namespace AtsPlugin
 				{
 					pulse_mode = 109;
 				}
-				if ((mod_rate < B_toA || (result.Brake == 0 && g_power >= 0 && iq < brake_off_a_iq) || (float)braketime < 50f) && pulse_mode < 199)
+				if ((mod_rate < B_toA || (result.Brake == 0 && g_power >= 0 && iq < brake_off_a_iq) || braketime < BRAKE_ON_A_TIME) && pulse_mode < 199)
 				{
 					pulse_mode = 199;
 				}
@@ -841,13 +841,13 @@ namespace AtsPlugin
 				{
 					v_base -= 10f;
 				}
-				if (v_base > 1620f)
+				if (v_base > MAX_V_BASE)
 				{
-					v_base = 1620f;
+					v_base = MAX_V_BASE;
 				}
-				else if (v_base < 1380f)
+				else if (v_base < MIN_V_BASE)
 				{
-					v_base = 1380f;
+					v_base = MIN_V_BASE;
 				}
 				if (vs.Current > 0f)
 				{
@@ -861,13 +861,13 @@ namespace AtsPlugin
 				{
 					voltage = (int)v_base;
 				}
-				if (voltage > 1700)
+				if (voltage > MAX_VOLTAGE)
 				{
-					voltage = 1700;
+					voltage = MAX_VOLTAGE;
 				}
-				else if (voltage < 1310)
+				else if (voltage < MIN_VOLTAGE)
 				{
-					voltage = 1310;
+					voltage = MIN_VOLTAGE;
 				}
 				time500 %= 500;
 			}
@@ -1306,7 +1306,7 @@ namespace AtsPlugin
 			{
 				motornoise[40].SetVolume(0f, OperationID);
 			}
-			if (pulse_mode == 2 && (((float)acceltime > 950f || (double)mod_rate < (double)mod_rateA(41.4f)) && currentNotch_a >= 3))
+			if (pulse_mode == 2 && ((acceltime > ACCEL_ON_W3P_TIME || (double)mod_rate < (double)mod_rateA(41.4f)) && currentNotch_a >= 3))
 			{
 				CURRENT_SET fadeIn = CURRENT_SET.linear(A_toW3P, 0f, mod_rateA(41f), 1f);
 				CURRENT_SET fadeOut = CURRENT_SET.linear(mod_rateA(41.4f), 1f, 1f, 0f);
@@ -1657,7 +1657,7 @@ namespace AtsPlugin
 			DetailManager.GetInstance().atsKeyDown(ats_key_code);
 			switch (ats_key_code)
 			{
-			case 5:
+			case ATS_KEY_C1:
 				if ((Control.ModifierKeys & System.Windows.Forms.Keys.Shift) == System.Windows.Forms.Keys.Shift)
 				{
 					break;
@@ -1691,7 +1691,7 @@ namespace AtsPlugin
 					break;
 				}
 				break;
-			case 6:
+			case ATS_KEY_C2:
 				if ((Control.ModifierKeys & System.Windows.Forms.Keys.Shift) == System.Windows.Forms.Keys.Shift)
 				{
 					break;
@@ -1725,7 +1725,7 @@ namespace AtsPlugin
 					break;
 				}
 				break;
-			case 8:
+			case ATS_KEY_E:
 				if (g_RegenerationOpenPush)
 				{
 					break;
@@ -1741,7 +1741,7 @@ namespace AtsPlugin
 					g_light_off_sound.Start();
 				}
 				break;
-			case 9:
+			case ATS_KEY_F:
 				if (g_chokuyobiPush)
 				{
 					break;
@@ -1761,7 +1761,7 @@ namespace AtsPlugin
 					g_chokuyobiOFF.Start();
 				}
 				break;
-			case 12:
+			case ATS_KEY_I:
 				if (g_panelLightPush)
 				{
 					break;
@@ -1777,7 +1777,7 @@ namespace AtsPlugin
 					g_light_off_sound.Start();
 				}
 				break;
-			case 0:
+			case ATS_KEY_S:
 				if (g_Panelmodify)
 				{
 					cfgType++;
@@ -1788,9 +1788,9 @@ namespace AtsPlugin
 					cfgValue = 0;
 				}
 				break;
-			case 7:
-			case 10:
-			case 11:
+			case ATS_KEY_D:
+			case ATS_KEY_G:
+			case ATS_KEY_H:
 				break;
 			}
 		}
@@ -1800,39 +1800,39 @@ namespace AtsPlugin
 			DetailManager.GetInstance().atsKeyUp(ats_key_code);
 			switch (ats_key_code)
 			{
-			case 5:
+			case ATS_KEY_C1:
 				if (g_lightSWPush)
 				{
 					g_lightSWPush = false;
 				}
 				break;
-			case 6:
+			case ATS_KEY_C2:
 				if (g_lowbeamPush)
 				{
 					g_lowbeamPush = false;
 				}
 				break;
-			case 8:
+			case ATS_KEY_E:
 				if (g_RegenerationOpenPush)
 				{
 					g_RegenerationOpenPush = false;
 				}
 				break;
-			case 9:
+			case ATS_KEY_F:
 				if (g_chokuyobiPush)
 				{
 					g_chokuyobiPush = false;
 				}
 				break;
-			case 12:
+			case ATS_KEY_I:
 				if (g_panelLightPush)
 				{
 					g_panelLightPush = false;
 				}
 				break;
-			case 7:
-			case 10:
-			case 11:
+			case ATS_KEY_D:
+			case ATS_KEY_G:
+			case ATS_KEY_H:
 				break;
 			}
 		}
@@ -1897,11 +1897,11 @@ namespace AtsPlugin
 			{
 				return 0f;
 			}
-			if (speed > fToSpd(59.7f))
+			if (speed > fToSpd(f_base_a))
 			{
 				return 1f;
 			}
-			return speed / fToSpd(59.7f);
+			return speed / fToSpd(f_base_a);
 		}
 
 		public static float mod_rateB(float speed)
@@ -1910,11 +1910,11 @@ namespace AtsPlugin
 			{
 				return 0f;
 			}
-			if (speed > fToSpd(64f))
+			if (speed > fToSpd(f_base_b))
 			{
 				return 1f;
 			}
-			return speed / fToSpd(64f);
+			return speed / fToSpd(f_base_b);
 		}
 
 		private static int ToInt(bool cond)

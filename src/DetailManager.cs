@@ -300,7 +300,7 @@ namespace AtsPlugin
         {
             foreach (ST_DETAILMODULE_ATS_DELEGATE_FUNC cur in m_detailmodules)
             {
-                if (cur.atsGetPluginVersion != null && cur.atsGetPluginVersion() != 0x00020000)
+                if (cur.atsGetPluginVersion != null && cur.atsGetPluginVersion() != Ats.ATS_VERSION)
                 {
                     throw new Exception("File version not supported.");
                 }
