@@ -592,7 +592,7 @@ namespace AtsPlugin
 			{
 				result.Reverser = 0;
 			}
-			if (g_power < 0 && (double)vs.Speed < 15.0 && result.Brake == 0)
+			if (g_power < 0 && vs.Speed < 15f && result.Brake == 0)
 			{
 				result.Reverser = 0;
 			}
@@ -622,7 +622,7 @@ namespace AtsPlugin
 				{
 					if (vs.BcPressure + bc_chokuyobi < 320f)
 					{
-						bc_chokuyobi += (float)deltaT * 0.16f;
+						bc_chokuyobi += deltaT * 0.16f;
 					}
 					if (vs.BcPressure > bc_pre)
 					{
@@ -658,7 +658,7 @@ namespace AtsPlugin
 				}
 				if (bc_chokuyobi > 0f)
 				{
-					bc_chokuyobi -= (float)deltaT * 0.1f;
+					bc_chokuyobi -= deltaT * 0.1f;
 				}
 			}
 			if (bc_chokuyobi < 0f)
@@ -710,14 +710,14 @@ namespace AtsPlugin
 			else if (vs.Current < 0f)
 			{
 				id = g_brkCurrent_zero;
-				iq = 0f - vs.Current - g_brkCurrent_zero;
+				iq = -vs.Current - g_brkCurrent_zero;
 			}
 			else
 			{
 				id = 0f;
 				iq = 0f;
 			}
-			RealAmp = (float)Math.Sqrt((double)(id * id + iq * iq));
+			RealAmp = (float)Math.Sqrt(id * id + iq * iq);
 			if (vs.Current > 0f)
 			{
 				inv_speed = Math.Abs(vs.Speed + iq * SLIP_VELOCITY_COEFFICIENT);
@@ -743,7 +743,7 @@ namespace AtsPlugin
 			{
 				motor_voltage = 0f;
 			}
-			mod_rate = motor_voltage / (float)voltage;
+			mod_rate = motor_voltage / voltage;
 			if (vs.Current > 0f)
 			{
 				braketime = 0;
@@ -798,7 +798,7 @@ namespace AtsPlugin
 				{
 					pulse_mode = 102;
 				}
-				if (vs.Speed > fToSpd(f_base_b) * (float)voltage / 1650f + 3f && ((result.Brake != 0 || g_power < 0) && pulse_mode > 101 && braketime > BRAKE_ON_W3P_TIME))
+				if (vs.Speed > fToSpd(f_base_b) * voltage / 1650f + 3f && ((result.Brake != 0 || g_power < 0) && pulse_mode > 101 && braketime > BRAKE_ON_W3P_TIME))
 				{
 					pulse_mode = 101;
 				}
@@ -875,8 +875,8 @@ namespace AtsPlugin
 			{
 				time500 = 0;
 			}
-			g_zenyu_a = ((pulse_mode == 1) ? true : false);
-			if (result.Brake > 0 && result.Brake != g_emg_brk && g_reverser != 0 && (double)vs.Speed < 10.0 && (float)g_current_pre < 0f && vs.Current == 0f)
+			g_zenyu_a = pulse_mode == 1;
+			if (result.Brake > 0 && result.Brake != g_emg_brk && g_reverser != 0 && vs.Speed < 10f && g_current_pre < 0f && vs.Current == 0f)
 			{
 				g_zenyu_b = true;
 			}
@@ -970,11 +970,11 @@ namespace AtsPlugin
 					p_panel[223] = cfgValue % 10;
 				}
 			}
-			if ((g_current_pre <= g_current0_a[g_current0_a.Length - 1] && vs.Current > g_current0_a[g_current0_a.Length - 1]) || (0f - g_current_pre <= g_brkCurrent_zero && 0f - vs.Current > g_brkCurrent_zero))
+			if ((g_current_pre <= g_current0_a[g_current0_a.Length - 1] && vs.Current > g_current0_a[g_current0_a.Length - 1]) || (-g_current_pre <= g_brkCurrent_zero && -vs.Current > g_brkCurrent_zero))
 			{
 				g_shock0.Start();
 			}
-			if (result.Power > 0 && result.Reverser != 0 && g_pilotlamp && !g_breaker && result.Power > 0 && result.Reverser != 0 && g_pilotlamp && !g_breaker)
+			if (result.Power > 0 && result.Reverser != 0 && g_pilotlamp && !g_breaker)
 			{
 				g_breakerON.Start();
 				g_breaker = true;
@@ -1020,7 +1020,7 @@ namespace AtsPlugin
 			OperationID = Interlocked.Increment(ref OperationSetCounter);
 			if (pulse_mode == 2 && mod_rate == 1f && g_power > 0)
 			{
-				w3ratio = accel_on_w3ratio_cof_a * (float)acceltime + accel_on_w3ratio_cof_b;
+				w3ratio = accel_on_w3ratio_cof_a * acceltime + accel_on_w3ratio_cof_b;
 			}
 			else if (pulse_mode == 2 && mod_rate == 1f && g_power == 0)
 			{
@@ -1028,7 +1028,7 @@ namespace AtsPlugin
 			}
 			else if (pulse_mode == 102 && mod_rate == 1f && (g_power < 0 || result.Brake > 0))
 			{
-				w3ratio = brake_on_w3ratio_cof_a * (float)braketime + brake_on_w3ratio_cof_b;
+				w3ratio = brake_on_w3ratio_cof_a * braketime + brake_on_w3ratio_cof_b;
 			}
 			else if (pulse_mode == 102 && mod_rate == 1f && g_power == 0 && result.Brake == 0)
 			{
@@ -1306,7 +1306,7 @@ namespace AtsPlugin
 			{
 				motornoise[40].SetVolume(0f, OperationID);
 			}
-			if (pulse_mode == 2 && ((acceltime > ACCEL_ON_W3P_TIME || (double)mod_rate < (double)mod_rateA(41.4f)) && currentNotch_a >= 3))
+			if (pulse_mode == 2 && ((acceltime > ACCEL_ON_W3P_TIME || mod_rate < mod_rateA(41.4f)) && currentNotch_a >= 3))
 			{
 				CURRENT_SET fadeIn = CURRENT_SET.linear(A_toW3P, 0f, mod_rateA(41f), 1f);
 				CURRENT_SET fadeOut = CURRENT_SET.linear(mod_rateA(41.4f), 1f, 1f, 0f);
@@ -1598,11 +1598,11 @@ namespace AtsPlugin
 			g_SrdrOff.Run(p_sound);
 			g_speedabs_pre = g_speedabs;
 			g_speedabs = Math.Abs(vs.Speed);
-			if ((double)g_speedabs_pre < 5.0 && (double)g_speedabs >= 5.0)
+			if (g_speedabs_pre < 5f && g_speedabs >= 5f)
 			{
 				g_DSrelayOff.Start();
 			}
-			if ((double)g_speedabs_pre >= 5.0 && (double)g_speedabs < 5.0)
+			if (g_speedabs_pre >= 5f && g_speedabs < 5f)
 			{
 				g_DSrelayOn.Start();
 			}
