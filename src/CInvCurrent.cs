@@ -206,10 +206,9 @@ namespace  AtsPlugin
                         {
                             if (line.StartsWith("RequiredNotch_Up", StringComparison.OrdinalIgnoreCase))
                             {
-                                string s = line;
-                                for (int j = 0; j < s.Length; j++)
+                                for (int j = 0; j < line.Length; j++)
                                 {
-                                    if (s[j] == ',')
+                                    if (line[j] == ',')
                                     {
                                         count++;
                                     }
@@ -274,11 +273,9 @@ namespace  AtsPlugin
                         {
                             if (line.StartsWith("RequiredNotch_Up", StringComparison.OrdinalIgnoreCase))
                             {
-                                string s = line;
-
-                                for (int j = 0; j < s.Length; j++)
+                                for (int j = 0; j < line.Length; j++)
                                 {
-                                    if (s[j] == ',')
+                                    if (line[j] == ',')
                                     {
                                         count++;
                                     }

@@ -44,7 +44,7 @@ namespace AtsPlugin
         [DllImport("kernel32.dll")]
         private static extern bool FreeLibrary(IntPtr hModule);
 
-        private static Type GetReturnType2(Type type)
+        private static Type GetNativeType(Type type)
         {
             if (type.IsByRef)
                 return Type.GetType(type.FullName.Replace("&", "*"));
@@ -63,15 +63,15 @@ namespace AtsPlugin
             var delegateType = typeof(TDelegate);
             var invokeMethod = delegateType.GetMethod("Invoke");
             var returnType = invokeMethod.ReturnType;
-            var returnType2 = GetReturnType2(invokeMethod.ReturnType);
+            var nativeReturnType = GetNativeType(invokeMethod.ReturnType);
             var parameters = invokeMethod.GetParameters();
             var parameterTypes = new Type[parameters.Length];
-            var parameterTypes2 = new Type[parameters.Length];
+            var nativeParameterTypes = new Type[parameters.Length];
 
             for (var i = 0; i < parameters.Length; i++)
             {
                 parameterTypes[i] = parameters[i].ParameterType;
-                parameterTypes2[i] = GetReturnType2(parameters[i].ParameterType);
+                nativeParameterTypes[i] = GetNativeType(parameters[i].ParameterType);
             }
 
             var dynamicMethod =
@@ -85,7 +85,7 @@ namespace AtsPlugin
 
             var generator = dynamicMethod.GetILGenerator();
 
-            for (var i = 0; i < parameterTypes2.Length; i++)
+            for (var i = 0; i < nativeParameterTypes.Length; i++)
             {
                 switch (i)
                 {
@@ -122,8 +122,8 @@ namespace AtsPlugin
             generator.EmitCalli(
                 System.Reflection.Emit.OpCodes.Calli,
                 CallingConvention.Cdecl,
-                returnType2,
-                parameterTypes2
+                nativeReturnType,
+                nativeParameterTypes
             );
 
             generator.Emit(System.Reflection.Emit.OpCodes.Ret);
@@ -143,7 +143,7 @@ namespace AtsPlugin
         );
         private delegate void DETAILMODULE_ATSKEYDOWN(int ats_key_code);
         private delegate void DETAILMODULE_ATSKEYUP(int ats_key_code);
-        private delegate void DETAILMODULE_ATSHORNBLOW(int indexats_horn);
+        private delegate void DETAILMODULE_ATSHORNBLOW(int ats_horn);
         private delegate void DETAILMODULE_ATSDOOROPEN();
         private delegate void DETAILMODULE_ATSDOORCLOSE();
         private delegate void DETAILMODULE_ATSSETSIGNAL(int signal);
